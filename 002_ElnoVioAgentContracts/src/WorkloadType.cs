@@ -7,7 +7,8 @@ public enum WorkloadType
 {
     BIM,
     Simulation,
-    Automation
+    Automation,
+    Cad = BIM
 }
 
 /// <summary>
@@ -23,5 +24,6 @@ public enum JobStatus
     Running,
     Completed,
     Failed,
-    Cancelled
+    Cancelled,
+    Queued = Pending
 }

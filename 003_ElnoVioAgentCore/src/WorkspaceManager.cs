@@ -107,5 +107,8 @@ public enum AgentUpdateState
     WaitingForIdle,
     Applying,
     Disabled,
-    Failed
+    Failed,
+    Installing = Applying,
+    Ready = WaitingForIdle,
+    Error = Failed
 }

@@ -26,5 +26,6 @@ public interface ISimulationSolver
 public enum AnalysisType
 {
     Static,
-    Modal
+    Modal,
+    Frequency = Modal
 }

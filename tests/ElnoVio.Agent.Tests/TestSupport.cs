@@ -1,0 +1,83 @@
+using System.Text.Json;
+using ElnoVio.Agent.Bridges;
+using ElnoVio.Agent.Contracts;
+using ElnoVio.Agent.Core;
+using ElnoVio.Agent.Detection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+
+namespace ElnoVio.Agent.Tests;
+
+internal static class TestSupport
+{
+    public static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "elnovio-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    public static IOptions<AgentOptions> Options(Action<AgentOptions>? configure = null)
+    {
+        var o = new AgentOptions { WorkspacesPath = TempDir(), DefaultTimeoutSeconds = 30 };
+        configure?.Invoke(o);
+        return Microsoft.Extensions.Options.Options.Create(o);
+    }
+
+    public static BridgeManager Manager(IBridgeFactory factory, IOptions<AgentOptions> options, params ISoftwareDetector[] detectors) =>
+        new(factory, new SoftwareDetectionService(detectors, NullLogger<SoftwareDetectionService>.Instance),
+            options, NullLogger<BridgeManager>.Instance);
+
+    public static JobDispatcher Dispatcher(BridgeManager bridges, IOptions<AgentOptions> options, out JobTracker tracker)
+    {
+        tracker = new JobTracker(NullLogger<JobTracker>.Instance);
+        return new JobDispatcher(tracker, bridges, new WorkspaceManager(options, NullLogger<WorkspaceManager>.Instance),
+            options, NullLogger<JobDispatcher>.Instance);
+    }
+
+    public static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement.Clone();
+
+    /// <summary>Waits for the next job completion raised by the dispatcher.</summary>
+    public static Task<JobResult> NextCompletion(JobDispatcher dispatcher)
+    {
+        var tcs = new TaskCompletionSource<JobResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        dispatcher.OnJobCompleted += r => { tcs.TrySetResult(r); return Task.CompletedTask; };
+        return tcs.Task;
+    }
+
+    /// <summary>A one-element cantilever (C3D8 brick) fixed at x = 0 and pulled down at x = 100.</summary>
+    public const string CantileverInp = """
+        *NODE, NSET=NALL
+        1, 0, 0, 0
+        2, 100, 0, 0
+        3, 100, 10, 0
+        4, 0, 10, 0
+        5, 0, 0, 10
+        6, 100, 0, 10
+        7, 100, 10, 10
+        8, 0, 10, 10
+        *ELEMENT, TYPE=C3D8, ELSET=EALL
+        1, 1, 2, 3, 4, 5, 6, 7, 8
+        *BOUNDARY
+        1, 1, 3
+        4, 1, 3
+        5, 1, 3
+        8, 1, 3
+        *MATERIAL, NAME=STEEL
+        *ELASTIC
+        210000, 0.3
+        *SOLID SECTION, ELSET=EALL, MATERIAL=STEEL
+        *STEP
+        *STATIC
+        *CLOAD
+        2, 2, -100
+        3, 2, -100
+        6, 2, -100
+        7, 2, -100
+        *NODE FILE
+        U
+        *EL FILE
+        S
+        *END STEP
+        """;
+}

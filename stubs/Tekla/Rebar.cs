@@ -1,0 +1,147 @@
+// Stand-in for the Tekla Open API's rebar objects (Tekla.Structures.Model) and the UI and Operations
+// namespaces: only the members TeklaShim calls. Rebar objects are kept in the in-memory model as
+// they are given. Not Trimble's code.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Tekla.Structures.Geometry3d;
+
+namespace Tekla.Structures.Model
+{
+    public sealed class RebarProperties
+    {
+        public string Name { get; set; }
+        public string Grade { get; set; }
+        public double BendingRadius { get; set; }
+        public int Class { get; set; }
+        public string Size { get; set; }
+    }
+
+    public sealed class RebarSet : ModelObject
+    {
+        public Part FatherPart { get; set; }
+        public RebarProperties RebarProperties { get; } = new RebarProperties();
+        public int LayerOrderNumber { get; set; }
+        public List<RebarLegFace> LegFaces { get; } = new List<RebarLegFace>();
+        public List<RebarGuideline> Guidelines { get; } = new List<RebarGuideline>();
+    }
+
+    public sealed class RebarLegFace
+    {
+        public int LayerOrderNumber { get; set; }
+        public double AdditonalOffset { get; set; }
+        public bool Reversed { get; set; }
+        public Contour Contour { get; } = new Contour();
+    }
+
+    public sealed class RebarGuideline
+    {
+        public RebarSpacing Spacing { get; set; }
+        public Contour Curve { get; } = new Contour();
+    }
+
+    public sealed class RebarSpacing
+    {
+        public enum SpacingType { TARGET_SPACE, EXACT_SPACE, EXACT_NUMBER }
+        public enum ExcludeTypeEnum { EXCLUDE_TYPE_NONE, EXCLUDE_TYPE_FIRST, EXCLUDE_TYPE_LAST, EXCLUDE_TYPE_BOTH }
+
+        public sealed class Offset
+        {
+            public Offset(bool isAbsolute, double value) { IsAbsolute = isAbsolute; Value = value; }
+            public bool IsAbsolute { get; }
+            public double Value { get; }
+        }
+
+        public SpacingType Type { get; private set; }
+        public Offset StartOffset { get; private set; }
+        public Offset EndOffset { get; private set; }
+        public double Spacing { get; private set; }
+        public ExcludeTypeEnum ExcludeType { get; set; }
+
+        public static RebarSpacing Create(SpacingType type, Offset startOffset, Offset endOffset, double spacing) =>
+            new RebarSpacing { Type = type, StartOffset = startOffset, EndOffset = endOffset, Spacing = spacing };
+    }
+
+    public sealed class RebarHookData
+    {
+        public enum RebarHookShapeEnum { NO_HOOK, HOOK_90_DEGREES, HOOK_135_DEGREES, HOOK_180_DEGREES, CUSTOM_HOOK }
+        public RebarHookShapeEnum Shape { get; set; }
+        public double Length { get; set; }
+        public double Angle { get; set; }
+        public double Rotation { get; set; }
+    }
+
+    public sealed class RebarLengthAdjustmentDataNullable
+    {
+        public enum LengthAdjustmentTypeEnum { END_OFFSET, LEG_LENGTH }
+        public LengthAdjustmentTypeEnum AdjustmentType { get; set; }
+        public double AdjustmentLength { get; set; }
+    }
+
+    public sealed class RebarEndDetailModifier : ModelObject
+    {
+        public enum EndTypeEnum { START, END }
+        public ModelObject Father { get; set; }
+        public EndTypeEnum EndType { get; set; }
+        public RebarHookData RebarHook { get; } = new RebarHookData();
+        public RebarLengthAdjustmentDataNullable RebarLengthAdjustment { get; } = new RebarLengthAdjustmentDataNullable();
+        public Contour Curve { get; } = new Contour();
+    }
+}
+
+namespace Tekla.Structures.Model.UI
+{
+    /// <summary>The objects the user has selected: TEKLA_STUB_SELECTED.</summary>
+    public sealed class ModelObjectSelector
+    {
+        public ModelObjectEnumerator GetSelectedObjects()
+        {
+            var ids = (Environment.GetEnvironmentVariable("TEKLA_STUB_SELECTED") ?? "")
+                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => Guid.Parse(s.Trim())).ToList();
+            lock (ModelStore.Objects)
+                return new ModelObjectEnumerator(ModelStore.Objects.Where(o => ids.Contains(o.Identifier.GUID)).ToList());
+        }
+    }
+
+    /// <summary>The points the user picks, in order: TEKLA_STUB_PICKED_POINTS. None left is an interrupted pick.</summary>
+    public sealed class Picker
+    {
+        private static int _picked;
+
+        public Point PickPoint(string prompt)
+        {
+            var points = (Environment.GetEnvironmentVariable("TEKLA_STUB_PICKED_POINTS") ?? "")
+                .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            if (_picked >= points.Length)
+                throw new ApplicationException($"User interrupted: {prompt}");
+            var xyz = points[_picked++].Split(',').Select(v => double.Parse(v.Trim(), CultureInfo.InvariantCulture)).ToArray();
+            return new Point(xyz[0], xyz[1], xyz[2]);
+        }
+    }
+}
+
+namespace Tekla.Structures.Model.Operations
+{
+    public static class Operation
+    {
+        /// <summary>Moves a beam's or plate's points by the vector.</summary>
+        public static bool MoveObject(ModelObject modelObject, Vector vector)
+        {
+            IEnumerable<Point> points = modelObject switch
+            {
+                Beam beam => new[] { beam.StartPoint, beam.EndPoint },
+                ContourPlate plate => plate.Contour.ContourPoints.Cast<Point>(),
+                _ => null
+            };
+            if (points == null) return false;
+            foreach (var p in points)
+            {
+                p.X += vector.X;
+                p.Y += vector.Y;
+                p.Z += vector.Z;
+            }
+            return true;
+        }
+    }
+}

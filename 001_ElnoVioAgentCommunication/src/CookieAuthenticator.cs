@@ -108,10 +108,10 @@ public sealed class CookieAuthenticator
 
             // Step 3: Check for auth cookie
             var cookies = _cookieContainer.GetCookies(new Uri(_options.ServerUrl));
-            // Any cookie from a previous session or the anti-forgery cookie itself can match
-            // ".AspNetCore.", so true here does not prove the post was accepted.
+            // Only the Identity cookie proves the post was accepted: the anti-forgery cookie also
+            // starts with ".AspNetCore." and is set by the login page itself.
             var hasAuthCookie = cookies.Cast<Cookie>().Any(c =>
-                c.Name.Contains("Identity") || c.Name.Contains(".AspNetCore."));
+                c.Name.Contains("Identity"));
 
             if (hasAuthCookie)
             {

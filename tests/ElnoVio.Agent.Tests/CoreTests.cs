@@ -154,32 +154,4 @@ public class CoreTests
         Assert.Equal(JobStatus.Cancelled, result.Status);
         Assert.Null(result.ErrorCode);
     }
-
-    /// <summary>One always-started bridge "fake-1" whose "Wait" action runs until cancelled.</summary>
-    private sealed class FakeFactory : IBridgeFactory
-    {
-        public IReadOnlyList<BridgeInfo> DiscoverBridges() =>
-            [new BridgeInfo { HostName = "Fake", Version = "1", ExecutablePath = "", AlwaysStart = true }];
-
-        public IBridge Create(BridgeInfo info) => new FakeBridge();
-    }
-
-    private sealed class FakeBridge : IBridge
-    {
-        public string Key => "fake-1";
-        public string HostName => "Fake";
-        public string Version => "1";
-        public bool IsRunning => true;
-        public IReadOnlyList<string> SupportedActions => ["Wait"];
-        public Task StartAsync(CancellationToken ct = default) => Task.CompletedTask;
-        public Task StopAsync(CancellationToken ct = default) => Task.CompletedTask;
-        public Task<bool> PingAsync(CancellationToken ct = default) => Task.FromResult(true);
-        public ValueTask DisposeAsync() => default;
-
-        public async Task<JsonElement> ExecuteAsync(string action, JsonElement payload, IProgress<JobProgress>? progress = null, CancellationToken ct = default)
-        {
-            await Task.Delay(Timeout.Infinite, ct);
-            return default;
-        }
-    }
 }

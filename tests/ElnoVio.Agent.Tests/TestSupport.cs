@@ -80,4 +80,32 @@ internal static class TestSupport
         S
         *END STEP
         """;
+
+    /// <summary>One always-started bridge "fake-1": its "Wait" action runs until cancelled, any other echoes the payload.</summary>
+    public sealed class FakeFactory : IBridgeFactory
+    {
+        public IReadOnlyList<BridgeInfo> DiscoverBridges() =>
+            [new BridgeInfo { HostName = "Fake", Version = "1", ExecutablePath = "", AlwaysStart = true }];
+
+        public IBridge Create(BridgeInfo info) => new FakeBridge();
+    }
+
+    private sealed class FakeBridge : IBridge
+    {
+        public string Key => "fake-1";
+        public string HostName => "Fake";
+        public string Version => "1";
+        public bool IsRunning => true;
+        public IReadOnlyList<string> SupportedActions => ["Wait", "Echo"];
+        public Task StartAsync(CancellationToken ct = default) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken ct = default) => Task.CompletedTask;
+        public Task<bool> PingAsync(CancellationToken ct = default) => Task.FromResult(true);
+        public ValueTask DisposeAsync() => default;
+
+        public async Task<JsonElement> ExecuteAsync(string action, JsonElement payload, IProgress<JobProgress>? progress = null, CancellationToken ct = default)
+        {
+            if (action == "Wait") await Task.Delay(Timeout.Infinite, ct);
+            return payload;
+        }
+    }
 }

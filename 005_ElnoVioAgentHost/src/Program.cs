@@ -169,6 +169,7 @@ internal static class Program
         services.AddSingleton<WindowsIntegration>();
 
         // Communication
+        services.AddSingleton<CookieAuthenticator>();
         services.AddSingleton<AgentAuthService>();
         services.AddSingleton<ServerConnectionService>();
         // The same singleton is registered as a hosted service so that consumers and the host

@@ -6,6 +6,9 @@ using ElnoVio.Agent.Detection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 
+// Tests change process-wide state (PATH, environment, pipes, a UI thread), so they run one class at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ElnoVio.Agent.Tests;
 
 internal static class TestSupport

@@ -7,9 +7,9 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms
 {
-    public sealed class WebView2 : Control
+    public sealed class WebView2 : UserControl
     {
-        private readonly TextBox _posted = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, Name = "posted" };
+        private readonly TextBox _posted = new() { Multiline = true, WordWrap = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Name = "posted" };
         private readonly TextBox _message = new() { Dock = DockStyle.Fill, Name = "message" };
         private readonly Button _send = new() { Text = "Send", Dock = DockStyle.Right, Name = "send" };
 

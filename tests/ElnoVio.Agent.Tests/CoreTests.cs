@@ -105,10 +105,7 @@ public class CoreTests
     [Fact]
     public async Task Dispatcher_rejects_unsupported_workloads_simulation_hosts_and_unknown_targets_without_tracking()
     {
-        var options = Options();
-        var bridges = Manager(new FakeFactory(), options);
-        await bridges.InitializeAsync();
-        var dispatcher = Dispatcher(bridges, options, out var tracker);
+        var (dispatcher, tracker) = await FakeDispatcherAsync();
 
         JobRequest Request(WorkloadType type, string host) =>
             new() { JobId = Guid.NewGuid().ToString(), Action = "Wait", Target = new JobTarget(host, "1"), WorkloadType = type };
@@ -124,10 +121,7 @@ public class CoreTests
     [Fact]
     public async Task Dispatcher_fails_a_job_that_overruns_its_timeout()
     {
-        var options = Options();
-        var bridges = Manager(new FakeFactory(), options);
-        await bridges.InitializeAsync();
-        var dispatcher = Dispatcher(bridges, options, out var tracker);
+        var (dispatcher, tracker) = await FakeDispatcherAsync();
         var done = NextCompletion(dispatcher);
 
         await dispatcher.DispatchAsync(new JobRequest { JobId = "slow", Action = "Wait", Target = new JobTarget("Fake", "1"), TimeoutSeconds = 1 });
@@ -141,10 +135,7 @@ public class CoreTests
     [Fact]
     public async Task Dispatcher_keeps_a_cancelled_job_cancelled_when_its_call_ends()
     {
-        var options = Options();
-        var bridges = Manager(new FakeFactory(), options);
-        await bridges.InitializeAsync();
-        var dispatcher = Dispatcher(bridges, options, out var tracker);
+        var (dispatcher, tracker) = await FakeDispatcherAsync();
         var done = NextCompletion(dispatcher);
 
         var job = await dispatcher.DispatchAsync(new JobRequest { JobId = "c", Action = "Wait", Target = new JobTarget("Fake", "1"), TimeoutSeconds = 1 });

@@ -34,11 +34,7 @@ public class HostTests
         var manager = Manager(new FakeFactory(), options);
         manager.InitializeAsync().GetAwaiter().GetResult();
         var dispatcher = Dispatcher(manager, options, out var tracker);
-        var scanner = new CapabilityScannerService(manager, new AddinDeploymentService(options, NullLogger<AddinDeploymentService>.Instance),
-            options, NullLogger<CapabilityScannerService>.Instance);
-        var authenticator = new CookieAuthenticator(options, NullLogger<CookieAuthenticator>.Instance);
-        var auth = new AgentAuthService(authenticator, options, NullLogger<AgentAuthService>.Instance);
-        var connection = new ServerConnectionService(auth, authenticator, dispatcher, tracker, scanner, options, NullLogger<ServerConnectionService>.Instance);
+        var (scanner, auth, connection) = Services(options, manager, dispatcher, tracker);
 
         using var form = new DashboardForm(manager, connection, auth, tracker, scanner, NullLogger.Instance);
         form.ShowDashboard();
@@ -103,8 +99,7 @@ public class HostTests
         var options = Options(o => o.CapabilityScanIntervalSeconds = 3600);
         var manager = Manager(factory, options);
         await manager.InitializeAsync();
-        var scanner = new CapabilityScannerService(manager, new AddinDeploymentService(options, NullLogger<AddinDeploymentService>.Instance),
-            options, NullLogger<CapabilityScannerService>.Instance);
+        var (scanner, _, _) = Services(options, manager, Dispatcher(manager, options, out var tracker), tracker);
         var watcher = new AppLaunchWatcher(scanner, NullLogger<AppLaunchWatcher>.Instance);
         await scanner.StartAsync(default);
         await watcher.StartAsync(default);

@@ -86,11 +86,7 @@ public class ServerTests(PortalFixture portal) : IClassFixture<PortalFixture>
         var bridges = Manager(new FakeFactory(), options);
         await bridges.InitializeAsync();
         var dispatcher = Dispatcher(bridges, options, out var tracker);
-        var scanner = new CapabilityScannerService(bridges, new AddinDeploymentService(options, NullLogger<AddinDeploymentService>.Instance),
-            options, NullLogger<CapabilityScannerService>.Instance);
-        var authenticator = new CookieAuthenticator(options, NullLogger<CookieAuthenticator>.Instance);
-        var auth = new AgentAuthService(authenticator, options, NullLogger<AgentAuthService>.Instance);
-        var connection = new ServerConnectionService(auth, authenticator, dispatcher, tracker, scanner, options, NullLogger<ServerConnectionService>.Instance);
+        var (scanner, _, connection) = Services(options, bridges, dispatcher, tracker);
         await connection.StartAsync(default);
         await scanner.StartAsync(default);
         try

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using ElnoVio.Agent.Bridges;
+using ElnoVio.Agent.Communication;
 using ElnoVio.Agent.Contracts;
 using ElnoVio.Agent.Core;
 using ElnoVio.Agent.Detection;
@@ -36,6 +37,26 @@ internal static class TestSupport
         tracker = new JobTracker(NullLogger<JobTracker>.Instance);
         return new JobDispatcher(tracker, bridges, new WorkspaceManager(options, NullLogger<WorkspaceManager>.Instance),
             options, NullLogger<JobDispatcher>.Instance);
+    }
+
+    /// <summary>A dispatcher over one started <see cref="FakeFactory"/> bridge.</summary>
+    public static async Task<(JobDispatcher dispatcher, JobTracker tracker)> FakeDispatcherAsync()
+    {
+        var options = Options();
+        var manager = Manager(new FakeFactory(), options);
+        await manager.InitializeAsync();
+        return (Dispatcher(manager, options, out var tracker), tracker);
+    }
+
+    /// <summary>The scanner and server connection over a bridge manager, wired as the agent wires them.</summary>
+    public static (CapabilityScannerService scanner, AgentAuthService auth, ServerConnectionService connection) Services(
+        IOptions<AgentOptions> options, BridgeManager manager, JobDispatcher dispatcher, JobTracker tracker)
+    {
+        var scanner = new CapabilityScannerService(manager, new AddinDeploymentService(options, NullLogger<AddinDeploymentService>.Instance),
+            options, NullLogger<CapabilityScannerService>.Instance);
+        var authenticator = new CookieAuthenticator(options, NullLogger<CookieAuthenticator>.Instance);
+        var auth = new AgentAuthService(authenticator, options, NullLogger<AgentAuthService>.Instance);
+        return (scanner, auth, new ServerConnectionService(auth, authenticator, dispatcher, tracker, scanner, options, NullLogger<ServerConnectionService>.Instance));
     }
 
     public static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement.Clone();

@@ -34,12 +34,17 @@ public sealed class ServerConnectionService(
     /// <summary>The connection's state as the tray and dashboard show it.</summary>
     public string ConnectionState { get; private set; } = "Starting";
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    /// <summary>Subscribes before the services start, so the scanner's first report is not missed.</summary>
+    public override Task StartAsync(CancellationToken cancellationToken)
     {
         dispatcher.OnJobCompleted += SendResultAsync;
         scanner.OnCapabilitiesChanged += SendCapabilitiesAsync;
         auth.SessionChanged += Wake;
+        return base.StartAsync(cancellationToken);
+    }
 
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
         while (!stoppingToken.IsCancellationRequested)
         {
             try

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 using ElnoVio.Agent.Contracts;
 using ElnoVio.Agent.Core;
@@ -26,6 +27,7 @@ public sealed class ServerConnectionService(
 
     private readonly AgentOptions _options = options.Value;
     private readonly SemaphoreSlim _wake = new(0, 1);
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> _commands = new();
     private HubConnection? _hub;
     private AgentCapabilityReportDto? _lastReport;
 
@@ -53,6 +55,7 @@ public sealed class ServerConnectionService(
                 {
                     ConnectionState = "Signing in";
                     await auth.SignInInteractiveAsync(stoppingToken);
+                    _wake.Wait(0); // the attempt's own SessionChanged is no reason to retry at once
                 }
                 if (!auth.IsSignedIn)
                 {
@@ -82,7 +85,7 @@ public sealed class ServerConnectionService(
             .WithAutomaticReconnect()
             .Build();
         hub.On<AgentCommandDto>("ExecuteCommand", OnCommandAsync);
-        hub.On<string>("CancelCommand", commandId => dispatcher.Cancel(commandId));
+        hub.On<string>("CancelCommand", CancelCommand);
         hub.Reconnecting += _ => { ConnectionState = "Reconnecting"; return Task.CompletedTask; };
         hub.Reconnected += _ => { ConnectionState = "Connected"; return SendStatusAsync(); };
         hub.Closed += _ => { closed.TrySetResult(true); return Task.CompletedTask; };
@@ -95,16 +98,19 @@ public sealed class ServerConnectionService(
         await SendStatusAsync();
         if (_lastReport is not null) await SendAsync("ReportCapabilities", _lastReport);
 
+        // A wait left pending when the hub closes is cancelled, so it cannot take a later wake-up.
+        using var waiting = CancellationTokenSource.CreateLinkedTokenSource(ct);
         try
         {
             while (!closed.Task.IsCompleted && auth.IsSignedIn)
             {
-                await Task.WhenAny(closed.Task, _wake.WaitAsync(ct));
+                await Task.WhenAny(closed.Task, _wake.WaitAsync(waiting.Token));
                 ct.ThrowIfCancellationRequested();
             }
         }
         finally
         {
+            waiting.Cancel();
             _hub = null;
             await hub.DisposeAsync();
             ConnectionState = "Disconnected";
@@ -117,6 +123,7 @@ public sealed class ServerConnectionService(
     {
         logger.LogInformation("Command {Id}: {Action} on {Bridge}", command.CommandId, command.Action, command.Bridge);
         var target = JobTarget.FromKey(command.Bridge);
+        var cancel = _commands[command.CommandId] = new CancellationTokenSource();
         try
         {
             await dispatcher.DispatchAsync(new JobRequest
@@ -127,24 +134,36 @@ public sealed class ServerConnectionService(
                 TimeoutSeconds = command.TimeoutSeconds,
                 Target = target,
                 WorkloadType = target.Host.Equals("CalculiX", StringComparison.OrdinalIgnoreCase) ? WorkloadType.Simulation : WorkloadType.Cad
-            });
+            }, cancel.Token);
         }
         catch (Exception ex)
         {
+            _commands.TryRemove(command.CommandId, out _);
             logger.LogWarning("Command {Id} rejected: {Error}", command.CommandId, ex.Message);
             await SendAsync("ReportResult", new AgentResultDto { CommandId = command.CommandId, Action = command.Action, Error = ex.Message });
         }
     }
 
-    private Task SendResultAsync(JobResult result) => SendAsync("ReportResult", new AgentResultDto
+    /// <summary>Marks the job cancelled, then cancels its bridge call.</summary>
+    private void CancelCommand(string commandId)
     {
-        CommandId = result.JobId,
-        Action = tracker.Get(result.JobId)?.Request.Action ?? "",
-        Success = result.Status == JobStatus.Completed,
-        ResultJson = result.Data?.GetRawText(),
-        Error = result.Error ?? (result.Status == JobStatus.Cancelled ? "Cancelled" : null),
-        DurationMs = result.StartedAt is { } start && result.FinishedAt is { } end ? (long)(end - start).TotalMilliseconds : 0
-    });
+        dispatcher.Cancel(commandId);
+        if (_commands.TryGetValue(commandId, out var cancel)) cancel.Cancel();
+    }
+
+    private Task SendResultAsync(JobResult result)
+    {
+        _commands.TryRemove(result.JobId, out _);
+        return SendAsync("ReportResult", new AgentResultDto
+        {
+            CommandId = result.JobId,
+            Action = tracker.Get(result.JobId)?.Request.Action ?? "",
+            Success = result.Status == JobStatus.Completed,
+            ResultJson = result.Data?.GetRawText(),
+            Error = result.Error ?? (result.Status == JobStatus.Cancelled ? "Cancelled" : null),
+            DurationMs = result.StartedAt is { } start && result.FinishedAt is { } end ? (long)(end - start).TotalMilliseconds : 0
+        });
+    }
 
     private Task SendCapabilitiesAsync(CapabilityReport report)
     {

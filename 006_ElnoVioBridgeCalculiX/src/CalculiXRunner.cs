@@ -310,7 +310,7 @@ public sealed class CalculiXRunner
         {
             lines = await File.ReadAllLinesAsync(frdPath, Encoding.ASCII, ct);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, "Failed to read .frd file {Path}", frdPath);
             return (coordinates, displacements,

@@ -21,7 +21,8 @@ builder.Services.AddAuthentication(Scheme).AddCookie(Scheme, o =>
     o.Events.OnRedirectToLogin = ctx => { ctx.Response.StatusCode = 401; return Task.CompletedTask; };
 });
 builder.Services.AddAuthorization();
-builder.Services.AddSignalR();
+// Results such as a solved mesh's displacements are far larger than SignalR's default 32 KB message limit.
+builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = null);
 builder.Services.AddSingleton<AgentReports>();
 
 var app = builder.Build();

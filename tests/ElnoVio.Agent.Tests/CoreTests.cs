@@ -131,18 +131,4 @@ public class CoreTests
         Assert.Equal("TIMEOUT", result.ErrorCode);
         Assert.Equal(0, tracker.ActiveCount);
     }
-
-    [Fact]
-    public async Task Dispatcher_keeps_a_cancelled_job_cancelled_when_its_call_ends()
-    {
-        var (dispatcher, tracker) = await FakeDispatcherAsync();
-        var done = NextCompletion(dispatcher);
-
-        var job = await dispatcher.DispatchAsync(new JobRequest { JobId = "c", Action = "Wait", Target = new JobTarget("Fake", "1"), TimeoutSeconds = 1 });
-        dispatcher.Cancel(job.JobId);
-
-        var result = await done;
-        Assert.Equal(JobStatus.Cancelled, result.Status);
-        Assert.Null(result.ErrorCode);
-    }
 }

@@ -80,6 +80,24 @@ public class ServerTests(PortalFixture portal) : IClassFixture<PortalFixture>
     }
 
     [Fact]
+    public async Task Connection_waits_between_failed_sign_ins()
+    {
+        var options = portal.AgentOptions("wrong");
+        var bridges = Manager(new FakeFactory(), options);
+        var dispatcher = Dispatcher(bridges, options, out var tracker);
+        var (_, auth, connection) = Services(options, bridges, dispatcher, tracker);
+        var attempts = 0;
+        auth.SessionChanged += () => Interlocked.Increment(ref attempts);
+
+        await connection.StartAsync(default);
+        await Task.Delay(2000);
+        await connection.StopAsync(default);
+
+        Assert.Equal(1, attempts);
+        Assert.Equal("Sign-in failed", connection.ConnectionState);
+    }
+
+    [Fact]
     public async Task Connection_runs_server_commands_as_jobs_and_reports_results_and_capabilities()
     {
         var options = portal.AgentOptions();
@@ -111,8 +129,8 @@ public class ServerTests(PortalFixture portal) : IClassFixture<PortalFixture>
             await Send(new { commandId = "wait-1", action = "Wait", bridge = "fake-1" });
             await Task.Delay(500);
             await portal.Http.PostAsync(portal.Url + "/api/commands/wait-1/cancel", null);
-            for (var i = 0; i < 50 && tracker.Get("wait-1")?.Status != JobStatus.Cancelled; i++) await Task.Delay(100);
-            Assert.Equal(JobStatus.Cancelled, tracker.Get("wait-1")!.Status);
+            var cancelled = await portal.WaitForAsync("/api/results/wait-1");
+            Assert.Equal((false, "Cancelled"), (cancelled.GetProperty("success").GetBoolean(), cancelled.GetProperty("error").GetString()));
         }
         finally
         {

@@ -105,7 +105,7 @@ internal static class TestSupport
         *END STEP
         """;
 
-    /// <summary>One always-started bridge "fake-1": its "Wait" action runs until cancelled, any other echoes the payload.</summary>
+    /// <summary>One always-started bridge "fake-1": its "Wait" action echoes the payload after 5 seconds, any other at once.</summary>
     public sealed class FakeFactory : IBridgeFactory
     {
         public IReadOnlyList<BridgeInfo> DiscoverBridges() =>
@@ -128,7 +128,7 @@ internal static class TestSupport
 
         public async Task<JsonElement> ExecuteAsync(string action, JsonElement payload, IProgress<JobProgress>? progress = null, CancellationToken ct = default)
         {
-            if (action == "Wait") await Task.Delay(Timeout.Infinite, ct);
+            if (action == "Wait") await Task.Delay(5000, ct);
             return payload;
         }
     }

@@ -2,9 +2,10 @@
 // for Tekla Structures itself: one in-memory model, always connected and open, shared by every
 // Model instance in the process. Only the members TeklaShim calls. Not Trimble's code.
 //
-// What a person does in Tekla comes from environment variables:
-//   TEKLA_STUB_SELECTED      GUIDs of the selected objects, separated by commas
-//   TEKLA_STUB_PICKED_POINTS points the user picks, in order, as "x,y,z;x,y,z"
+// What a person does in Tekla comes from outside the process:
+//   selected.txt in the model folder (ModelPath) GUIDs of the selected objects, separated by commas,
+//                                                spaces or new lines, read at each call
+//   TEKLA_STUB_PICKED_POINTS (environment)       points the user picks, in order, as "x,y,z;x,y,z"
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,6 +21,9 @@ namespace Tekla.Structures.Model
     internal static class ModelStore
     {
         internal static readonly List<ModelObject> Objects = new List<ModelObject>();
+
+        /// <summary>The model folder, which holds selected.txt.</summary>
+        internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "TeklaStructuresModels", "StandInModel");
     }
 
     public sealed class ModelInfo
@@ -35,7 +39,7 @@ namespace Tekla.Structures.Model
         public ModelInfo GetInfo() => new ModelInfo
         {
             ModelName = "StandInModel",
-            ModelPath = Path.Combine(Path.GetTempPath(), "TeklaStructuresModels", "StandInModel")
+            ModelPath = Directory.CreateDirectory(ModelStore.Folder).FullName
         };
 
         public bool CommitChanges() => true;

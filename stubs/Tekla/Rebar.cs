@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using Tekla.Structures.Geometry3d;
 
@@ -92,13 +93,14 @@ namespace Tekla.Structures.Model
 
 namespace Tekla.Structures.Model.UI
 {
-    /// <summary>The objects the user has selected: TEKLA_STUB_SELECTED.</summary>
+    /// <summary>The objects the user has selected: the GUIDs in the model folder's selected.txt.</summary>
     public sealed class ModelObjectSelector
     {
         public ModelObjectEnumerator GetSelectedObjects()
         {
-            var ids = (Environment.GetEnvironmentVariable("TEKLA_STUB_SELECTED") ?? "")
-                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => Guid.Parse(s.Trim())).ToList();
+            var file = Path.Combine(ModelStore.Folder, "selected.txt");
+            var ids = (File.Exists(file) ? File.ReadAllText(file) : "")
+                .Split(new[] { ',', ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse).ToList();
             lock (ModelStore.Objects)
                 return new ModelObjectEnumerator(ModelStore.Objects.Where(o => ids.Contains(o.Identifier.GUID)).ToList());
         }

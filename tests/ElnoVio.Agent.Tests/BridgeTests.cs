@@ -1,8 +1,8 @@
-using System.IO.Pipes;
-using System.Text;
+using System.Diagnostics;
 using System.Text.Json;
 using ElnoVio.Agent.Bridges;
 using ElnoVio.Agent.Contracts;
+using ElnoVio.Agent.Core;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static ElnoVio.Agent.Tests.TestSupport;
@@ -90,51 +90,35 @@ public class BridgeTests
     }
 
     [Fact]
-    public async Task Addin_bridge_handshakes_executes_and_surfaces_error_replies()
+    public async Task Revit_bridge_runs_jobs_on_the_add_in_that_the_Revit_host_loads_and_surfaces_error_replies()
     {
-        var pipeName = "elnovio-test-" + Guid.NewGuid().ToString("N");
-        var requests = new List<JsonElement>();
-        var server = Task.Run(() => ServeJsonPipe(pipeName, requests));
-        var info = new BridgeInfo { HostName = "Revit", Version = "2025", ExecutablePath = "", ConnectPipeName = pipeName };
-        var bridge = Factory(TempDir()).Create(info);
-
-        await bridge.StartAsync();
-        Assert.Equal(["CreateBeam"], bridge.SupportedActions);
-        Assert.True(await bridge.PingAsync());
-
-        var result = await bridge.ExecuteAsync("CreateBeam", Json("""{"startX":1}"""));
-        Assert.Equal("e-1", result.GetProperty("elementId").GetString());
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.ExecuteAsync("Nope", Json("{}")));
-        Assert.Contains("Unknown action: Nope", error.Message);
-
-        await bridge.DisposeAsync();
-        await server;
-        Assert.Equal(["handshake", "ping", "execute", "execute", "shutdown"], requests.Select(r => r.GetProperty("type").GetString()));
-        Assert.Equal("""{"startX":1}""", requests[2].GetProperty("payloadJson").GetString());
-    }
-
-    /// <summary>Answers the add-in pipe protocol for one connection: CreateBeam succeeds, other actions fail.</summary>
-    private static async Task ServeJsonPipe(string pipeName, List<JsonElement> requests)
-    {
-        using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        await pipe.WaitForConnectionAsync();
-        var reader = new StreamReader(pipe, new UTF8Encoding(false));
-        var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-        while (await reader.ReadLineAsync() is { } line)
+        // The bridges the agent ships, as its build lays them out, and the add-in manifest it deploys.
+        var bridges = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../005_ElnoVioAgentHost/bin/Debug/net48/bridges"));
+        Assert.Equal(1, new AddinDeploymentService(Options(o => o.BridgesPath = bridges), NullLogger<AddinDeploymentService>.Instance).DeployRevitAddins());
+        using var revit = Process.Start(new ProcessStartInfo("dotnet", "Revit.dll 2025")
         {
-            var request = JsonDocument.Parse(line).RootElement.Clone();
-            requests.Add(request);
-            var id = request.GetProperty("id").GetString();
-            object reply = request.GetProperty("type").GetString() switch
-            {
-                "handshake" => new { id, success = true, hostName = "Revit", supportedActions = new[] { "CreateBeam" } },
-                "ping" => new { id, success = true, alive = true },
-                "shutdown" => new { id, success = true },
-                _ when request.GetProperty("action").GetString() == "CreateBeam" => new { id, success = true, resultJson = """{"elementId":"e-1"}""" },
-                _ => new { id, success = false, error = "Unknown action: " + request.GetProperty("action").GetString(), errorCode = "UNSUPPORTED_ACTION" }
-            };
-            await writer.WriteLineAsync(JsonSerializer.Serialize(reply));
-            if (request.GetProperty("type").GetString() == "shutdown") break;
+            WorkingDirectory = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/RevitHost/bin/Debug/net10.0")),
+            UseShellExecute = false, RedirectStandardOutput = true
+        })!;
+        var factory = Factory(bridges);
+        var bridge = factory.Create(factory.DiscoverBridges().Single(b => b.Key == "revit-2025"));
+        try
+        {
+            Assert.Contains("OnStartup → Succeeded", await revit.StandardOutput.ReadLineAsync());
+            await bridge.StartAsync();
+            Assert.Equal(4, bridge.SupportedActions.Count);
+            Assert.True(await bridge.PingAsync());
+
+            var beam = await bridge.ExecuteAsync("CreateBeam", Json("""{"endX":6000,"startZ":4100,"endZ":4100,"profile":"300 x 600"}"""));
+            Assert.Equal("Concrete-Rectangular Beam", beam.GetProperty("family").GetString());
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.ExecuteAsync("Explode", Json("{}")));
+            Assert.Contains("UNSUPPORTED_ACTION", error.Message);
+        }
+        finally
+        {
+            await bridge.DisposeAsync();
+            Process.Start("sh", $"-c \"kill -TERM {revit.Id}\"")!.WaitForExit();
+            revit.WaitForExit(10000);
         }
     }
 

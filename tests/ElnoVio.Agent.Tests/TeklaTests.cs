@@ -47,6 +47,26 @@ public class TeklaTests
     }
 
     [Fact]
+    public async Task Launched_TeklaShim_reports_the_objects_selected_in_the_running_model()
+    {
+        await using var bridge = await StartShim();
+        var beam = (await bridge.ExecuteAsync("CreateBeam", Json("""{"endX":4000,"profile":"HEA200"}"""))).GetString();
+        var plate = (await bridge.ExecuteAsync("CreatePlate", Json("""{"thickness":10,"contour":[{"x":0,"y":0,"z":0},{"x":200,"y":0,"z":0},{"x":200,"y":200,"z":0}]}"""))).GetString();
+        var selected = Path.Combine((await bridge.ExecuteAsync("GetModelInfo", Json("{}"))).GetProperty("modelPath").GetString()!, "selected.txt");
+        File.WriteAllText(selected, beam + "\n" + plate);
+        try
+        {
+            var elements = await bridge.ExecuteAsync("GetSelectedElements", Json("{}"));
+            Assert.Equal(beam, Assert.Single(elements.EnumerateArray()).GetProperty("id").GetString());
+
+            var connection = await bridge.ExecuteAsync("GetSelectedConnection", Json("{}"));
+            Assert.Equal(beam, Assert.Single(connection.GetProperty("members").EnumerateArray()).GetProperty("id").GetString());
+            Assert.Equal(plate, Assert.Single(connection.GetProperty("plates").EnumerateArray()).GetProperty("id").GetString());
+        }
+        finally { File.Delete(selected); }
+    }
+
+    [Fact]
     public async Task Unknown_action_comes_back_as_an_error_and_the_shim_keeps_serving()
     {
         await using var bridge = await StartShim();

@@ -14,6 +14,13 @@ namespace ElnoVio.Agent.Tests;
 
 internal static class TestSupport
 {
+    /// <summary>
+    /// Points the per-user settings folder (ApplicationData, which holds the Revit add-in manifests) at
+    /// a temporary folder for the tests and the programs they start, so the user's own stays as it was.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void KeepUserSettingsAside() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempDir());
+
     public static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "elnovio-tests", Guid.NewGuid().ToString("N"));

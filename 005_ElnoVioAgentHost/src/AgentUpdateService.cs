@@ -49,7 +49,7 @@ public sealed class AgentUpdateService : BackgroundService
     public string CurrentVersion { get; }
     public bool CanUpdate { get; }
     public AgentUpdateState State { get; private set; }
-    public string PendingVersion => _pending?.TargetFullRelease.Version.ToString() ?? "";
+    public string PendingVersion { get; private set; } = "";
 
     /// <summary>Checks for an update now instead of at the next interval.</summary>
     public void TriggerCheck()
@@ -84,7 +84,6 @@ public sealed class AgentUpdateService : BackgroundService
                     while (_jobs.ActiveCount > 0)
                         await Task.Delay(IdlePoll, stoppingToken);
                     Apply(_pending);
-                    return;
                 }
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
@@ -109,8 +108,9 @@ public sealed class AgentUpdateService : BackgroundService
             return;
         }
 
+        PendingVersion = update.TargetFullRelease.Version.ToString();
         State = AgentUpdateState.Downloading;
-        _logger.LogInformation("Downloading update {Version}", update.TargetFullRelease.Version);
+        _logger.LogInformation("Downloading update {Version}", PendingVersion);
         await _manager.DownloadUpdatesAsync(update, null, ct);
         _pending = update;
     }

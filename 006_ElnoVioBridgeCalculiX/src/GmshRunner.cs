@@ -89,6 +89,7 @@ public sealed class GmshRunner
     {
         var nodes = new StringBuilder();
         var elements = new StringBuilder();
+        var elementLines = 0;
         var fixedNodes = new List<string>();
         var loadedNodes = new List<string>();
         string? section = null;
@@ -121,14 +122,15 @@ public sealed class GmshRunner
             else if (section == "solid")
             {
                 elements.AppendLine(line);
+                elementLines++;
             }
         }
 
-        if (elements.Length == 0 || fixedNodes.Count == 0 || loadedNodes.Count == 0)
+        if (elementLines == 0 || fixedNodes.Count == 0 || loadedNodes.Count == 0)
         {
             _logger.LogWarning(
                 "Gmsh mesh unusable: {Elements} solid element lines, {Fixed} nodes at x=0, {Loaded} nodes at x={MaxX}",
-                elements.Length, fixedNodes.Count, loadedNodes.Count, maxX);
+                elementLines, fixedNodes.Count, loadedNodes.Count, maxX);
             return null;
         }
 

@@ -10,33 +10,26 @@ namespace Autodesk.Revit.DB
         public double Y { get; } = y;
         public double Z { get; } = z;
 
-        public double DistanceTo(XYZ other) =>
-            Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y) + (Z - other.Z) * (Z - other.Z));
-
-        public bool IsAlmostEqualTo(XYZ other) => DistanceTo(other) < 1e-9;
+        public bool IsAlmostEqualTo(XYZ other) =>
+            Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y) + (Z - other.Z) * (Z - other.Z)) < 1e-9;
     }
 
     public abstract class Curve;
 
     public sealed class Line : Curve
     {
-        private Line(XYZ start, XYZ end) { Start = start; End = end; }
-        public XYZ Start { get; }
-        public XYZ End { get; }
+        private Line() { }
 
-        public static Line CreateBound(XYZ endpoint1, XYZ endpoint2) => endpoint1.DistanceTo(endpoint2) < 1e-9
+        public static Line CreateBound(XYZ endpoint1, XYZ endpoint2) => endpoint1.IsAlmostEqualTo(endpoint2)
             ? throw new ArgumentException("The curve is too short.")
-            : new Line(endpoint1, endpoint2);
+            : new Line();
     }
 
-    public sealed class ForgeTypeId(string typeId)
-    {
-        public string TypeId { get; } = typeId;
-    }
+    public sealed class ForgeTypeId;
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Millimeters { get; } = new("autodesk.unit.unit:millimeters-1.0.1");
+        public static ForgeTypeId Millimeters { get; } = new();
     }
 
     /// <summary>Internal units are feet.</summary>
@@ -44,20 +37,19 @@ namespace Autodesk.Revit.DB
     {
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => unitTypeId == UnitTypeId.Millimeters
             ? value / 304.8
-            : throw new ArgumentException($"Unit {unitTypeId.TypeId} is not supported here.");
+            : throw new ArgumentException("The unit is not supported here.");
     }
 
     public enum BuiltInCategory { INVALID = -1, OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320 }
 
-    public enum BuiltInParameter { INVALID = -1, FAMILY_TOP_LEVEL_PARAM = -1001111 }
+    public enum BuiltInParameter { FAMILY_TOP_LEVEL_PARAM = -1001111 }
 
     public sealed class ElementId(long value) : IEquatable<ElementId>
     {
-        public static ElementId InvalidElementId { get; } = new(-1);
-        public long Value { get; } = value;
-        public bool Equals(ElementId? other) => other is not null && other.Value == Value;
+        private readonly long _value = value;
+        public bool Equals(ElementId? other) => other is not null && other._value == _value;
         public override bool Equals(object? obj) => Equals(obj as ElementId);
-        public override int GetHashCode() => Value.GetHashCode();
+        public override int GetHashCode() => _value.GetHashCode();
         public static bool operator ==(ElementId? a, ElementId? b) => a?.Equals(b) ?? b is null;
         public static bool operator !=(ElementId? a, ElementId? b) => !(a == b);
     }
@@ -79,7 +71,7 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string UniqueId { get; } = Guid.NewGuid().ToString();
         public string Name { get; }
-        public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId? LevelId { get; internal set; }
         internal BuiltInCategory Category { get; }
 
         public Parameter? get_Parameter(BuiltInParameter parameterId) => _parameters.GetValueOrDefault(parameterId);
@@ -123,20 +115,13 @@ namespace Autodesk.Revit.DB
 
     public sealed class FamilyInstance : Element
     {
-        internal FamilyInstance(FamilySymbol symbol, Level level, StructuralType structuralType, Curve? location, XYZ? point)
-            : base(symbol.Document, symbol.Name, symbol.Category)
+        internal FamilyInstance(FamilySymbol symbol, Level level) : base(symbol.Document, symbol.Name, symbol.Category)
         {
             Symbol = symbol;
-            StructuralType = structuralType;
-            Location = location;
-            Point = point;
             LevelId = level.Id;
         }
 
-        public FamilySymbol Symbol { get; }
-        public StructuralType StructuralType { get; }
-        internal Curve? Location { get; }
-        internal XYZ? Point { get; }
+        internal FamilySymbol Symbol { get; }
     }
 
     /// <summary>A project document held in memory; changes need an open transaction.</summary>
@@ -178,11 +163,9 @@ namespace Autodesk.Revit.DB
         internal readonly List<Element> Added = [];
         private bool _started;
 
-        public string Name { get; } = name;
-
         public void Start()
         {
-            if (document.OpenTransaction is not null) throw new InvalidOperationException("Another transaction is open.");
+            if (document.OpenTransaction is not null) throw new InvalidOperationException($"{name}: another transaction is open.");
             document.OpenTransaction = this;
             _started = true;
         }
@@ -231,7 +214,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralType { Beam, Column }
 }
 
 namespace Autodesk.Revit.Creation
@@ -241,11 +224,11 @@ namespace Autodesk.Revit.Creation
     public sealed class Document(DB.Document document)
     {
         public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType) =>
-            Place(new FamilyInstance(symbol, level, structuralType, curve, null));
+            Place(new FamilyInstance(symbol, level));
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType)
         {
-            var instance = new FamilyInstance(symbol, level, structuralType, null, location);
+            var instance = new FamilyInstance(symbol, level);
             if (structuralType == StructuralType.Column)
                 instance.AddParameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, new Parameter());
             return Place(instance);

@@ -15,9 +15,7 @@ namespace Autodesk.Revit.UI
 {
     using Autodesk.Revit.ApplicationServices;
 
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
-
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum Result { Succeeded }
 
     public interface IExternalApplication
     {
@@ -56,11 +54,9 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new(handler);
 
-        public ExternalEventRequest Raise()
+        public void Raise()
         {
-            if (_disposed) return ExternalEventRequest.Denied;
-            RevitSession.Raised.Add(_handler);
-            return ExternalEventRequest.Accepted;
+            if (!_disposed) RevitSession.Raised.Add(_handler);
         }
 
         public void Dispose() => _disposed = true;

@@ -24,17 +24,14 @@ namespace Tekla.Structures.Geometry3d
     public class Vector : Point
     {
         public Vector(double x, double y, double z) : base(x, y, z) { }
-        public double GetLength() => System.Math.Sqrt(X * X + Y * Y + Z * Z);
-        public Vector GetNormal() => this * (1 / GetLength());
-        public Vector Cross(Vector v) => new Vector(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-        public static Vector operator *(Vector v, double f) => new Vector(v.X * f, v.Y * f, v.Z * f);
-        public static Point operator +(Point p, Vector v) => new Point(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
+        internal double Length() => System.Math.Sqrt(X * X + Y * Y + Z * Z);
+        internal Vector Times(double f) => new Vector(X * f, Y * f, Z * f);
+        internal Vector Cross(Vector v) => new Vector(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
     }
 
     public sealed class CoordinateSystem
     {
-        public CoordinateSystem(Point origin, Vector axisX, Vector axisY) { Origin = origin; AxisX = axisX; AxisY = axisY; }
-        public Point Origin { get; }
+        internal CoordinateSystem(Vector axisX, Vector axisY) { AxisX = axisX; AxisY = axisY; }
         public Vector AxisX { get; }
         public Vector AxisY { get; }
     }

@@ -92,9 +92,9 @@ namespace Tekla.Structures.Model
 
     public sealed class Position
     {
-        public enum DepthEnum { MIDDLE, FRONT, BEHIND }
-        public enum PlaneEnum { MIDDLE, LEFT, RIGHT }
-        public enum RotationEnum { FRONT, TOP, BACK, BELOW }
+        public enum DepthEnum { MIDDLE }
+        public enum PlaneEnum { MIDDLE }
+        public enum RotationEnum { FRONT }
         public DepthEnum Depth { get; set; }
         public PlaneEnum Plane { get; set; }
         public RotationEnum Rotation { get; set; }
@@ -103,7 +103,7 @@ namespace Tekla.Structures.Model
 
     public abstract class Part : ModelObject
     {
-        public enum CastUnitTypeEnum { PRECAST, CAST_IN_PLACE }
+        public enum CastUnitTypeEnum { CAST_IN_PLACE }
         public string Name { get; set; }
         public string Class { get; set; }
         public Profile Profile { get; } = new Profile();
@@ -142,10 +142,12 @@ namespace Tekla.Structures.Model
 
         public CoordinateSystem GetCoordinateSystem()
         {
-            var axis = new Vector(EndPoint.X - StartPoint.X, EndPoint.Y - StartPoint.Y, EndPoint.Z - StartPoint.Z).GetNormal();
+            var axis = Along().Times(1 / Along().Length());
             var side = new Vector(0, 0, 1).Cross(axis);
-            return new CoordinateSystem(StartPoint, axis, side.GetLength() < 1e-9 ? new Vector(1, 0, 0) : side.GetNormal());
+            return new CoordinateSystem(axis, side.Length() < 1e-9 ? new Vector(1, 0, 0) : side.Times(1 / side.Length()));
         }
+
+        private Vector Along() => new Vector(EndPoint.X - StartPoint.X, EndPoint.Y - StartPoint.Y, EndPoint.Z - StartPoint.Z);
 
         /// <summary>Along the axis from the start point, the profile's width and height centred on it.</summary>
         internal override (Point, Vector, Vector, Vector) Box()
@@ -154,17 +156,16 @@ namespace Tekla.Structures.Model
             var sizes = ProfileSizes();
             var width = sizes.Length > 0 ? sizes[0] : 0;
             var height = sizes.Length > 1 ? sizes[1] : width;
-            var up = cs.AxisX.Cross(cs.AxisY);
-            var length = new Vector(EndPoint.X - StartPoint.X, EndPoint.Y - StartPoint.Y, EndPoint.Z - StartPoint.Z).GetLength();
-            var corner = StartPoint + cs.AxisY * (-width / 2) + up * (-height / 2);
-            return (corner, cs.AxisX * length, cs.AxisY * width, up * height);
+            var across = cs.AxisY.Times(width);
+            var up = cs.AxisX.Cross(cs.AxisY).Times(height);
+            var corner = new Point(StartPoint.X - (across.X + up.X) / 2, StartPoint.Y - (across.Y + up.Y) / 2, StartPoint.Z - (across.Z + up.Z) / 2);
+            return (corner, Along(), across, up);
         }
     }
 
     public sealed class ContourPoint : Point
     {
-        public ContourPoint(Point point, Chamfer chamfer) : base(point.X, point.Y, point.Z) { Chamfer = chamfer; }
-        public Chamfer Chamfer { get; }
+        public ContourPoint(Point point, Chamfer chamfer) : base(point.X, point.Y, point.Z) { }
     }
 
     public sealed class Contour

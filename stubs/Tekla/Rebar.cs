@@ -44,29 +44,22 @@ namespace Tekla.Structures.Model
 
     public sealed class RebarSpacing
     {
-        public enum SpacingType { TARGET_SPACE, EXACT_SPACE, EXACT_NUMBER }
-        public enum ExcludeTypeEnum { EXCLUDE_TYPE_NONE, EXCLUDE_TYPE_FIRST, EXCLUDE_TYPE_LAST, EXCLUDE_TYPE_BOTH }
+        public enum SpacingType { TARGET_SPACE }
+        public enum ExcludeTypeEnum { EXCLUDE_TYPE_NONE, EXCLUDE_TYPE_BOTH }
 
         public sealed class Offset
         {
-            public Offset(bool isAbsolute, double value) { IsAbsolute = isAbsolute; Value = value; }
-            public bool IsAbsolute { get; }
-            public double Value { get; }
+            public Offset(bool isAbsolute, double value) { }
         }
 
-        public SpacingType Type { get; private set; }
-        public Offset StartOffset { get; private set; }
-        public Offset EndOffset { get; private set; }
-        public double Spacing { get; private set; }
         public ExcludeTypeEnum ExcludeType { get; set; }
 
-        public static RebarSpacing Create(SpacingType type, Offset startOffset, Offset endOffset, double spacing) =>
-            new RebarSpacing { Type = type, StartOffset = startOffset, EndOffset = endOffset, Spacing = spacing };
+        public static RebarSpacing Create(SpacingType type, Offset startOffset, Offset endOffset, double spacing) => new RebarSpacing();
     }
 
     public sealed class RebarHookData
     {
-        public enum RebarHookShapeEnum { NO_HOOK, HOOK_90_DEGREES, HOOK_135_DEGREES, HOOK_180_DEGREES, CUSTOM_HOOK }
+        public enum RebarHookShapeEnum { HOOK_90_DEGREES, HOOK_135_DEGREES, CUSTOM_HOOK }
         public RebarHookShapeEnum Shape { get; set; }
         public double Length { get; set; }
         public double Angle { get; set; }
@@ -75,14 +68,14 @@ namespace Tekla.Structures.Model
 
     public sealed class RebarLengthAdjustmentDataNullable
     {
-        public enum LengthAdjustmentTypeEnum { END_OFFSET, LEG_LENGTH }
+        public enum LengthAdjustmentTypeEnum { LEG_LENGTH }
         public LengthAdjustmentTypeEnum AdjustmentType { get; set; }
         public double AdjustmentLength { get; set; }
     }
 
     public sealed class RebarEndDetailModifier : ModelObject
     {
-        public enum EndTypeEnum { START, END }
+        public enum EndTypeEnum { START }
         public ModelObject Father { get; set; }
         public EndTypeEnum EndType { get; set; }
         public RebarHookData RebarHook { get; } = new RebarHookData();

@@ -55,10 +55,7 @@ namespace Microsoft.Web.WebView2.Core
         public string TryGetWebMessageAsString() => _message;
     }
 
-    public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
-    {
-        public bool IsSuccess => true;
-    }
+    public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs;
 
     public sealed class CoreWebView2
     {

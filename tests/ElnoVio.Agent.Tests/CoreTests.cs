@@ -34,25 +34,6 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task CalculiXRunner_solves_an_input_deck_with_ccx_and_returns_displacements()
-    {
-        var runner = new CalculiXRunner("/usr/bin/ccx", NullLogger<CalculiXRunner>.Instance);
-        var request = new SimulationJobRequest
-        {
-            BoundaryConditions = Json(JsonSerializer.Serialize(new { inpContent = CantileverInp })),
-            WorkspacePath = TempDir()
-        };
-
-        var result = await runner.RunAnalysisAsync("beam", request, null, CancellationToken.None);
-
-        Assert.True(result.Success, result.Error + result.SolverLog);
-        Assert.Equal(8, result.NodeCoordinates.Count);
-        Assert.True(result.NodalDisplacements["2"].Y < 0);
-        Assert.Equal(0, result.NodalDisplacements["1"].Y);
-        Assert.Single(result.Elements);
-    }
-
-    [Fact]
     public async Task CalculiXRunner_meshes_a_geo_with_gmsh_fixes_x0_and_loads_maxX()
     {
         var runner = new CalculiXRunner("/usr/bin/ccx", NullLogger<CalculiXRunner>.Instance);

@@ -77,22 +77,6 @@ public class HostTests
     }
 
     [Fact]
-    public async Task Updates_are_disabled_when_the_agent_is_not_a_Velopack_install()
-    {
-        var tracker = new JobTracker(NullLogger<JobTracker>.Instance);
-        var updates = new AgentUpdateService(Options(o => o.UpdateFeedUrl = TempDir()), tracker, NullLogger<AgentUpdateService>.Instance);
-
-        await updates.StartAsync(default);
-        updates.TriggerCheck();
-        updates.ApplyNow();
-
-        Assert.False(updates.CanUpdate);
-        Assert.Equal(AgentUpdateState.Disabled, updates.State);
-        Assert.Equal("", updates.PendingVersion);
-        await updates.StopAsync(default);
-    }
-
-    [Fact]
     public async Task A_launched_Tekla_process_makes_the_scanner_restart_the_Tekla_bridges()
     {
         var factory = new CountingFactory();

@@ -119,12 +119,13 @@ public sealed class JobDispatcher(
 
         // Wait for a concurrency slot before occupying the bridge. The semaphore grants roughly
         // FIFO, so capacity goes first-come-first-served — see MaxConcurrentJobs.
-        await _concurrencyGate.WaitAsync(ct);
-        // Waiting happens before the try, so if ct cancels while queued the slot is never taken.
-        // The exception then escapes into the discarded task, and the job never leaves its tracked
-        // state and fires no completion callback.
+        // Waiting happens inside the try, so a job cancelled while queued takes no slot, releases
+        // none, and still ends through the catch and the completion callback.
+        var slotTaken = false;
         try
         {
+            await _concurrencyGate.WaitAsync(ct);
+            slotTaken = true;
             tracker.MarkRunning(request.JobId);
 
             // A request's TimeoutSeconds wins over the default; only the time spent running
@@ -172,7 +173,7 @@ public sealed class JobDispatcher(
         {
             // Hand the slot on before awaiting the completion callback — it can stall and
             // must not hold capacity.
-            _concurrencyGate.Release();
+            if (slotTaken) _concurrencyGate.Release();
 
             // Build the result BEFORE the callback; the callback receives the finished result explicitly.
             var finalResult = tracker.BuildResult(request.JobId);

@@ -112,4 +112,25 @@ public class CoreTests
         Assert.Equal("TIMEOUT", result.ErrorCode);
         Assert.Equal(0, tracker.ActiveCount);
     }
+
+    [Fact]
+    public async Task Dispatcher_ends_a_job_cancelled_while_it_waits_for_a_slot_and_the_running_job_still_completes()
+    {
+        var options = Options(o => o.MaxConcurrentJobs = 1);
+        var manager = Manager(new FakeFactory(), options);
+        await manager.InitializeAsync();
+        var dispatcher = Dispatcher(manager, options, out _);
+        var queuedDone = NextCompletion(dispatcher);
+        using var cancel = new CancellationTokenSource();
+
+        await dispatcher.DispatchAsync(new JobRequest { JobId = "running", Action = "Wait", Target = new JobTarget("Fake", "1") });
+        await dispatcher.DispatchAsync(new JobRequest { JobId = "queued", Action = "Echo", Target = new JobTarget("Fake", "1") }, cancel.Token);
+        dispatcher.Cancel("queued");
+        cancel.Cancel();
+
+        var queued = await queuedDone.WaitAsync(TimeSpan.FromSeconds(3));
+        Assert.Equal(("queued", JobStatus.Cancelled), (queued.JobId, queued.Status));
+        var running = await NextCompletion(dispatcher).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("running", JobStatus.Completed), (running.JobId, running.Status));
+    }
 }

@@ -116,10 +116,7 @@ public class CoreTests
     [Fact]
     public async Task Dispatcher_ends_a_job_cancelled_while_it_waits_for_a_slot_and_the_running_job_still_completes()
     {
-        var options = Options(o => o.MaxConcurrentJobs = 1);
-        var manager = Manager(new FakeFactory(), options);
-        await manager.InitializeAsync();
-        var dispatcher = Dispatcher(manager, options, out _);
+        var (dispatcher, _) = await FakeDispatcherAsync(o => o.MaxConcurrentJobs = 1);
         var queuedDone = NextCompletion(dispatcher);
         using var cancel = new CancellationTokenSource();
 

@@ -47,9 +47,9 @@ internal static class TestSupport
     }
 
     /// <summary>A dispatcher over one started <see cref="FakeFactory"/> bridge.</summary>
-    public static async Task<(JobDispatcher dispatcher, JobTracker tracker)> FakeDispatcherAsync()
+    public static async Task<(JobDispatcher dispatcher, JobTracker tracker)> FakeDispatcherAsync(Action<AgentOptions>? configure = null)
     {
-        var options = Options();
+        var options = Options(configure);
         var manager = Manager(new FakeFactory(), options);
         await manager.InitializeAsync();
         return (Dispatcher(manager, options, out var tracker), tracker);

@@ -105,12 +105,13 @@ public sealed class BridgeManager : IAsyncDisposable
             return;
         }
 
+        IBridge? bridge = null;
         try
         {
             // The bridge is registered only after StartAsync returns, so a bridge that throws
             // while starting never becomes active and a later refresh or health check may try it
             // again.
-            var bridge = _factory.Create(info);
+            bridge = _factory.Create(info);
             await bridge.StartAsync(ct);
             _activeBridges[info.Key] = bridge;
             _logger.LogInformation("Bridge {Key} started successfully", info.Key);
@@ -121,6 +122,8 @@ public sealed class BridgeManager : IAsyncDisposable
             // initialization or a scan cycle; callers cannot tell from the return whether it
             // started.
             _logger.LogError(ex, "Failed to start bridge {Key}", info.Key);
+            // A bridge that failed to start is disposed, so its resources are not kept.
+            if (bridge is not null) await bridge.DisposeAsync();
         }
     }
 

@@ -114,9 +114,6 @@ public sealed class JobDispatcher(
     {
         var request = tracked.Request;
 
-        // Create a unique workspace for this job
-        var workspace = workspaces.CreateWorkspace(request.JobId);
-
         // Wait for a concurrency slot before occupying the bridge. The semaphore grants roughly
         // FIFO, so capacity goes first-come-first-served — see MaxConcurrentJobs.
         // Waiting happens inside the try, so a job cancelled while queued takes no slot, releases
@@ -124,9 +121,14 @@ public sealed class JobDispatcher(
         var slotTaken = false;
         try
         {
+            // Create a unique workspace for this job; a failure here fails the job.
+            var workspace = workspaces.CreateWorkspace(request.JobId);
+
             await _concurrencyGate.WaitAsync(ct);
             slotTaken = true;
             tracker.MarkRunning(request.JobId);
+            // A job cancelled while it was queued does not run.
+            if (tracked.Status == JobStatus.Cancelled) throw new OperationCanceledException();
 
             // A request's TimeoutSeconds wins over the default; only the time spent running
             // counts, not time queued for a slot.
@@ -154,8 +156,10 @@ public sealed class JobDispatcher(
         }
         catch (OperationCanceledException)
         {
-            // Check if the job was explicitly cancelled (vs timed out)
-            if (tracked.Status != JobStatus.Cancelled)
+            // A cancelled caller token or an explicit Cancel ends the job Cancelled; otherwise it timed out.
+            if (ct.IsCancellationRequested)
+                tracker.MarkCancelled(request.JobId);
+            else if (tracked.Status != JobStatus.Cancelled)
                 tracker.MarkFailed(request.JobId, "Job timed out", "TIMEOUT");
         }
         catch (InvalidOperationException ex)

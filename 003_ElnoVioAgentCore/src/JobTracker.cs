@@ -45,7 +45,7 @@ public sealed class JobTracker
 
     public void MarkRunning(string jobId)
     {
-        if (_jobs.TryGetValue(jobId, out var job))
+        if (_jobs.TryGetValue(jobId, out var job) && job.Status == JobStatus.Queued)
         {
             job.Status = JobStatus.Running;
             job.StartedAt = DateTimeOffset.UtcNow;
@@ -55,7 +55,7 @@ public sealed class JobTracker
 
     public void MarkCompleted(string jobId, System.Text.Json.JsonElement? data = null)
     {
-        if (_jobs.TryGetValue(jobId, out var job))
+        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Queued or JobStatus.Running)
         {
             job.Status = JobStatus.Completed;
             job.FinishedAt = DateTimeOffset.UtcNow;
@@ -66,7 +66,7 @@ public sealed class JobTracker
 
     public void MarkFailed(string jobId, string error, string? errorCode = null)
     {
-        if (_jobs.TryGetValue(jobId, out var job))
+        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Queued or JobStatus.Running)
         {
             job.Status = JobStatus.Failed;
             job.FinishedAt = DateTimeOffset.UtcNow;
@@ -78,7 +78,7 @@ public sealed class JobTracker
 
     public void MarkCancelled(string jobId)
     {
-        if (_jobs.TryGetValue(jobId, out var job))
+        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Queued or JobStatus.Running)
         {
             job.Status = JobStatus.Cancelled;
             job.FinishedAt = DateTimeOffset.UtcNow;

@@ -108,13 +108,14 @@ public sealed class CalculiXDetector : ISoftwareDetector
             };
 
             // Runs the executable with --version. Any failure to start or read it goes to the
-            // catch and returns null, which Detect reports as "unknown".
+            // catch and returns null, which Detect reports as "unknown". Both streams are read
+            // while it runs, and one still running after 3 seconds is killed.
             process.Start();
-            var stdout = process.StandardOutput.ReadToEnd();
-            var stderr = process.StandardError.ReadToEnd();
-            process.WaitForExit(3000);
+            var stdout = process.StandardOutput.ReadToEndAsync();
+            var stderr = process.StandardError.ReadToEndAsync();
+            if (!process.WaitForExit(3000)) process.Kill();
 
-            var combined = (stdout + stderr).Trim();
+            var combined = (stdout.Result + stderr.Result).Trim();
 
             const string marker = "Version ";
             var idx = combined.IndexOf(marker, StringComparison.OrdinalIgnoreCase);

@@ -100,6 +100,10 @@ public sealed class RevitDetector : ISoftwareDetector
                 {
                     // Access denied on some processes
                 }
+                finally
+                {
+                    proc.Dispose();
+                }
             }
         }
         catch

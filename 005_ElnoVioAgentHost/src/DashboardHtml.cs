@@ -240,6 +240,8 @@ internal static class DashboardHtml
       groups.get(fam).push(b);
     }
 
+    // Cat timp un dropdown de versiuni e deschis, lista nu se reconstruieste.
+    if(document.activeElement && document.activeElement.matches('select.ver')) return;
     list.innerHTML = '';
     for(const [fam, items] of groups){
       // Cea care ruleaza prima, apoi versiunea cea mai mare — acelasi criteriu ca pe server.
@@ -277,6 +279,7 @@ internal static class DashboardHtml
     list.querySelectorAll('[data-logs]').forEach(x=>x.onclick=()=>send({cmd:'openLogs'}));
     list.querySelectorAll('select.ver').forEach(x=>x.onchange=()=>{
       picked[x.dataset.fam] = x.value;
+      x.blur();
       if(lastState) render(lastState);
     });
   }

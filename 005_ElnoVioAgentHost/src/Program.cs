@@ -91,8 +91,8 @@ internal static class Program
             ApplyWindowsIntegration(host.Services);
 
             // The host runs in the background while the UI loop owns this thread; its task is not
-            // awaited here and is stopped once the tray context exits.
-            _ = host.RunAsync();
+            // awaited here and is stopped once the tray context exits. A failure of the host is logged.
+            _ = host.RunAsync().ContinueWith(t => Log.Fatal(t.Exception, "Agent host failed"), TaskContinuationOptions.OnlyOnFaulted);
 
             System.Windows.Forms.Application.Run(host.Services.GetRequiredService<TrayApplicationContext>());
 

@@ -78,7 +78,10 @@ public sealed class SingleInstance : IDisposable
 
             while (!_cts.IsCancellationRequested)
             {
-                var idx = WaitHandle.WaitAny(handles);
+                int idx;
+                // Dispose may close the handles before this wait; that ends the loop too.
+                try { idx = WaitHandle.WaitAny(handles); }
+                catch (ObjectDisposedException) { break; }
                 // Index 1 is the cancellation handle, which is set by Dispose and ends the loop.
                 if (idx != 0) break;
 

@@ -124,11 +124,13 @@ public sealed class CalculiXRunner
             proc.OutputDataReceived += (_, e) =>
             {
                 if (e.Data is null) return;
-                logBuilder.AppendLine(e.Data);
+                // Both streams' handlers append to the log from their own threads.
+                lock (logBuilder) logBuilder.AppendLine(e.Data);
                 lineBuffer.Add(e.Data);
                 if (iterationRegex.IsMatch(e.Data))
                 {
-                    int pct = Math.Min(90, 60 + lineBuffer.Count % 30);
+                    // The solver's share runs from 30 up to 60, where parsing takes over.
+                    int pct = Math.Min(60, 30 + lineBuffer.Count);
                     progress?.Report((pct, e.Data.Trim()));
                 }
             };
@@ -136,7 +138,7 @@ public sealed class CalculiXRunner
             proc.ErrorDataReceived += (_, e) =>
             {
                 if (e.Data is not null)
-                    logBuilder.AppendLine("[ERR] " + e.Data);
+                    lock (logBuilder) logBuilder.AppendLine("[ERR] " + e.Data);
             };
 
             _logger.LogInformation("Launching ccx.exe job={JobId} in {Dir}", jobId, workspacePath);
@@ -156,7 +158,7 @@ public sealed class CalculiXRunner
                 throw;
             }
 
-            solverLog = logBuilder.ToString();
+            lock (logBuilder) solverLog = logBuilder.ToString();
             _logger.LogInformation(
                 "ccx.exe exited with code {Code} for job {JobId}", proc.ExitCode, jobId);
 
@@ -313,8 +315,7 @@ public sealed class CalculiXRunner
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, "Failed to read .frd file {Path}", frdPath);
-            return (coordinates, displacements,
-                JsonDocument.Parse("[]").RootElement.Clone(), elements);
+            throw;
         }
 
         // State machine

@@ -89,7 +89,7 @@ public sealed class PipeJsonRpcServer : IDisposable
         {
             // Requests on a connection are handled one at a time, so replies come back in request
             // order. A null line means the client closed the pipe.
-            var line = await reader.ReadLineAsync().ConfigureAwait(false);
+            var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
             if (line is null) break;
             if (line.Length == 0) continue;
 

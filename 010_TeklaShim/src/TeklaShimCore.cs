@@ -134,9 +134,8 @@ namespace TeklaShim
             var el = doc.RootElement;
 
             var plate = new ContourPlate();
-            // The thickness is formatted with the current culture, so on a comma-decimal locale
-            // 12.5 becomes "PL12,5".
-            plate.Profile.ProfileString = $"PL{GetDouble(el, "thickness")}";
+            // The thickness is formatted with the invariant culture, so 12.5 is "PL12.5" on any locale.
+            plate.Profile.ProfileString = $"PL{GetDouble(el, "thickness").ToString(CultureInfo.InvariantCulture)}";
             plate.Material.MaterialString = GetString(el, "material") ?? "S355";
             plate.Class = GetString(el, "class") ?? "1";
 
@@ -624,10 +623,9 @@ namespace TeklaShim
             if (!IsConnectedCore())
                 return JsonSerializer.Serialize(new { saved = false });
 
-            // Only CommitChanges is called here. The result always reports saved = true once
-            // connected.
+            // Pending changes are committed, then the model is saved; the reply tells whether the save worked.
             _model.CommitChanges();
-            return JsonSerializer.Serialize(new { saved = true });
+            return JsonSerializer.Serialize(new { saved = new ModelHandler().Save("ElnoVio agent", Environment.UserName) });
         }
 
         /// <summary>
@@ -788,7 +786,8 @@ namespace TeklaShim
             RebarSet armXSus = MakeRebarSet(talpa, "ArmXSus", dSusX, 7, 1);
             armXSus.LegFaces.Add(MakeLeg(1, 0, new Point(talpaXMin, talpaYMax, talpaZSusBara), new Point(talpaXMax, talpaYMax, talpaZSusBara), new Point(talpaXMax, talpaYMin, talpaZSusBara), new Point(talpaXMin, talpaYMin, talpaZSusBara)));
             armXSus.Guidelines.Add(MakeGuide(sSusX, new Point(talpaXMin, talpaYMin, talpaZMisBara), new Point(talpaXMin, talpaYMax, talpaZMisBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_BOTH));
-            armXSus.Insert();
+            if (!armXSus.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             // Hooks on ends
             AddHook(armXSus, ciocX - dSusX, 90, 0, 0, new Point(talpaXMin, talpaYMin, talpaZSusBara), new Point(talpaXMin, talpaYMax, talpaZSusBara));
             AddHook(armXSus, ciocX - dSusX, 90, 0, 0, new Point(talpaXMax, talpaYMin, talpaZSusBara), new Point(talpaXMax, talpaYMax, talpaZSusBara));
@@ -797,16 +796,18 @@ namespace TeklaShim
             RebarSet armXJos = MakeRebarSet(talpa, "ArmXJos", dJosX, 7, 1);
             armXJos.LegFaces.Add(MakeLeg(1, 0, new Point(talpaXMin, talpaYMin, talpaZMisBara), new Point(talpaXMin, talpaYMax, talpaZMisBara), new Point(talpaXMax, talpaYMax, talpaZMisBara), new Point(talpaXMax, talpaYMin, talpaZMisBara)));
             armXJos.Guidelines.Add(MakeGuide(sJosX, new Point(talpaXMin, talpaYMax, talpaZMisBara), new Point(talpaXMin, talpaYMin, talpaZMisBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_BOTH));
-            armXJos.Insert();
-            AddHook(armXJos, ciocX - dJosX, 90, 0, 0, new Point(talpaXMin, talpaYMin, talpaZSusBara), new Point(talpaXMin, talpaYMax, talpaZSusBara));
-            AddHook(armXJos, ciocX - dJosX, 90, 0, 0, new Point(talpaXMax, talpaYMin, talpaZSusBara), new Point(talpaXMax, talpaYMax, talpaZSusBara));
+            if (!armXJos.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
+            AddHook(armXJos, ciocX - dJosX, 90, 0, 0, new Point(talpaXMin, talpaYMin, talpaZMisBara), new Point(talpaXMin, talpaYMax, talpaZMisBara));
+            AddHook(armXJos, ciocX - dJosX, 90, 0, 0, new Point(talpaXMax, talpaYMin, talpaZMisBara), new Point(talpaXMax, talpaYMax, talpaZMisBara));
 
             // Y-direction bars in TALPA (along Y, distributed in X)
             step = "ArmYSus";
             RebarSet armYSus = MakeRebarSet(talpa, "ArmYSus", dSusY, 7, 1);
             armYSus.LegFaces.Add(MakeLeg(1, 0, new Point(talpaXMin, talpaYMax, talpaZSusBara), new Point(talpaXMax, talpaYMax, talpaZSusBara), new Point(talpaXMax, talpaYMin, talpaZSusBara), new Point(talpaXMin, talpaYMin, talpaZSusBara)));
             armYSus.Guidelines.Add(MakeGuide(sSusY, new Point(talpaXMin, talpaYMin, talpaZMisBara), new Point(talpaXMax, talpaYMin, talpaZMisBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_BOTH));
-            armYSus.Insert();
+            if (!armYSus.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             AddHook(armYSus, ciocY - dSusY, 90, 0, 0, new Point(talpaXMin, talpaYMin, talpaZSusBara), new Point(talpaXMax, talpaYMin, talpaZSusBara));
             AddHook(armYSus, ciocY - dSusY, 90, 0, 0, new Point(talpaXMin, talpaYMax, talpaZSusBara), new Point(talpaXMax, talpaYMax, talpaZSusBara));
 
@@ -814,9 +815,10 @@ namespace TeklaShim
             RebarSet armYJos = MakeRebarSet(talpa, "ArmYJos", dJosY, 7, 1);
             armYJos.LegFaces.Add(MakeLeg(1, 0, new Point(talpaXMin, talpaYMin, talpaZMisBara), new Point(talpaXMin, talpaYMax, talpaZMisBara), new Point(talpaXMax, talpaYMax, talpaZMisBara), new Point(talpaXMax, talpaYMin, talpaZMisBara)));
             armYJos.Guidelines.Add(MakeGuide(sJosY, new Point(talpaXMin, talpaYMin, talpaZMisBara), new Point(talpaXMax, talpaYMin, talpaZMisBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_BOTH));
-            armYJos.Insert();
-            AddHook(armYJos, ciocY - dJosY, 90, 0, 0, new Point(talpaXMin, talpaYMin, talpaZSusBara), new Point(talpaXMax, talpaYMin, talpaZSusBara));
-            AddHook(armYJos, ciocY - dJosY, 90, 0, 0, new Point(talpaXMin, talpaYMax, talpaZSusBara), new Point(talpaXMax, talpaYMax, talpaZSusBara));
+            if (!armYJos.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
+            AddHook(armYJos, ciocY - dJosY, 90, 0, 0, new Point(talpaXMin, talpaYMin, talpaZMisBara), new Point(talpaXMax, talpaYMin, talpaZMisBara));
+            AddHook(armYJos, ciocY - dJosY, 90, 0, 0, new Point(talpaXMin, talpaYMax, talpaZMisBara), new Point(talpaXMax, talpaYMax, talpaZMisBara));
 
             // Vertical bars (dVert) along the soclu faces, anchored into the talpa
             double vertHookJosLen = lcjSoclu - dVert;
@@ -838,7 +840,8 @@ namespace TeklaShim
             RebarSet vXmin = MakeRebarSet(talpa, "VXmin", dVert, 7, 1);
             vXmin.LegFaces.Add(MakeLeg(1, 0, new Point(socluXMin, socluYMin, socluZMisBara), new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara), new Point(socluXMin, socluYMax, socluZMisBara)));
             vXmin.Guidelines.Add(MakeGuide(sVertY, new Point(socluXMin, socluYMin, socluZMisBara), new Point(socluXMin, socluYMax, socluZMisBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_NONE));
-            vXmin.Insert();
+            if (!vXmin.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             AddHook(vXmin, vertHookJosLen, -90, 0, vertHookJosAdj, new Point(socluXMin, socluYMin, socluZMisBara), new Point(socluXMin, socluYMax, socluZMisBara));
             AddHook(vXmin, vertHookSusLen, 90, 0, vertHookSusAdj, new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara));
 
@@ -846,7 +849,8 @@ namespace TeklaShim
             RebarSet vXmax = MakeRebarSet(talpa, "VXmax", dVert, 7, 2);
             vXmax.LegFaces.Add(MakeLeg(2, 0, new Point(socluXMax, socluYMin, socluZMisBara), new Point(socluXMax, socluYMin, socluZSusBara), new Point(socluXMax, socluYMax, socluZSusBara), new Point(socluXMax, socluYMax, socluZMisBara)));
             vXmax.Guidelines.Add(MakeGuide(sVertY, new Point(socluXMax, socluYMin, socluZMisBara), new Point(socluXMax, socluYMax, socluZMisBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_NONE));
-            vXmax.Insert();
+            if (!vXmax.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             AddHook(vXmax, vertHookJosLen, -90, 0, vertHookJosAdj, new Point(socluXMax, socluYMin, socluZMisBara), new Point(socluXMax, socluYMax, socluZMisBara));
             AddHook(vXmax, vertHookSusLen, 90, 0, vertHookSusAdj, new Point(socluXMax, socluYMin, socluZSusBara), new Point(socluXMax, socluYMax, socluZSusBara));
 
@@ -854,7 +858,8 @@ namespace TeklaShim
             RebarSet vYmin = MakeRebarSet(talpa, "VYmin", dVert, 7, 3);
             vYmin.LegFaces.Add(MakeLeg(3, 0, new Point(socluXMin, socluYMin, socluZMisBara), new Point(socluXMax, socluYMin, socluZMisBara), new Point(socluXMax, socluYMin, socluZSusBara), new Point(socluXMin, socluYMin, socluZSusBara)));
             vYmin.Guidelines.Add(MakeGuide(sVertX, new Point(socluXMin, socluYMin, socluZMisBara), new Point(socluXMax, socluYMin, socluZMisBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_BOTH));
-            vYmin.Insert();
+            if (!vYmin.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             AddHook(vYmin, vertHookJosLen, -90, 0, vertHookJosAdj, new Point(socluXMin, socluYMin, socluZMisBara), new Point(socluXMax, socluYMin, socluZMisBara));
             AddHook(vYmin, vertHookSusLen, 90, 0, vertHookSusAdj, new Point(socluXMax, socluYMin, socluZSusBara), new Point(socluXMin, socluYMin, socluZSusBara));
 
@@ -862,7 +867,8 @@ namespace TeklaShim
             RebarSet vYmax = MakeRebarSet(talpa, "VYmax", dVert, 7, 4);
             vYmax.LegFaces.Add(MakeLeg(4, 0, new Point(socluXMin, socluYMax, socluZMisBara), new Point(socluXMax, socluYMax, socluZMisBara), new Point(socluXMax, socluYMax, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara)));
             vYmax.Guidelines.Add(MakeGuide(sVertX, new Point(socluXMin, socluYMax, socluZMisBara), new Point(socluXMax, socluYMax, socluZMisBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_BOTH));
-            vYmax.Insert();
+            if (!vYmax.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             AddHook(vYmax, vertHookJosLen, -90, 0, vertHookJosAdj, new Point(socluXMin, socluYMax, socluZMisBara), new Point(socluXMax, socluYMax, socluZMisBara));
             AddHook(vYmax, vertHookSusLen, 90, 0, vertHookSusAdj, new Point(socluXMax, socluYMax, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara));
 
@@ -871,7 +877,8 @@ namespace TeklaShim
             RebarSet capacX = MakeRebarSet(talpa, "CapacX", dVert, 7, 1);
             capacX.LegFaces.Add(MakeLeg(1, 0, new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara), new Point(socluXMax, socluYMax, socluZSusBara), new Point(socluXMax, socluYMin, socluZSusBara)));
             capacX.Guidelines.Add(MakeGuide(sVertY, new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_NONE));
-            capacX.Insert();
+            if (!capacX.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             Add90Hook(capacX, new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara));
             Add90Hook(capacX, new Point(socluXMax, socluYMax, socluZSusBara), new Point(socluXMax, socluYMin, socluZSusBara));
 
@@ -879,7 +886,8 @@ namespace TeklaShim
             RebarSet capacY = MakeRebarSet(talpa, "CapacY", dVert, 7, 1);
             capacY.LegFaces.Add(MakeLeg(1, 0, new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara), new Point(socluXMax, socluYMax, socluZSusBara), new Point(socluXMax, socluYMin, socluZSusBara)));
             capacY.Guidelines.Add(MakeGuide(sVertX, new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMax, socluYMin, socluZSusBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_BOTH));
-            capacY.Insert();
+            if (!capacY.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             Add90Hook(capacY, new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMax, socluYMin, socluZSusBara));
             Add90Hook(capacY, new Point(socluXMin, socluYMax, socluZSusBara), new Point(socluXMax, socluYMax, socluZSusBara));
 
@@ -894,7 +902,8 @@ namespace TeklaShim
             etriji.LegFaces.Add(MakeLeg(1, 0, new Point(socluXMax, socluYMin, socluZMisBara), new Point(socluXMax, socluYMin, socluZSusBara), new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMin, socluYMin, socluZMisBara)));
             etriji.LegFaces.Add(MakeLeg(1, 0, new Point(socluXMin, socluYMin, socluZMisBara), new Point(socluXMin, socluYMin, socluZSusBara), new Point(socluXMin, socluYMax, socluZSusBara), new Point(socluXMin, socluYMax, socluZMisBara)));
             etriji.Guidelines.Add(MakeGuide(sEtrier, new Point(socluXMin, socluYMax, socluZMisBara), new Point(socluXMin, socluYMax, socluZSusBara), RebarSpacing.ExcludeTypeEnum.EXCLUDE_TYPE_BOTH));
-            etriji.Insert();
+            if (!etriji.Insert())
+                throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             // 135-degree hooks at the stirrup start
             Tekla.Structures.Model.RebarEndDetailModifier curveFence = new Tekla.Structures.Model.RebarEndDetailModifier();
             curveFence.Father = etriji;

@@ -52,6 +52,18 @@ namespace Tekla.Structures.Model
         }
     }
 
+    /// <summary>Saves the open model: its objects' types and GUIDs go to model.txt in the model folder.</summary>
+    public sealed class ModelHandler
+    {
+        public bool Save(string comment, string user)
+        {
+            lock (ModelStore.Objects)
+                File.WriteAllLines(Path.Combine(Directory.CreateDirectory(ModelStore.Folder).FullName, "model.txt"),
+                    new[] { $"{user}: {comment}" }.Concat(ModelStore.Objects.Select(o => o.GetType().Name + " " + o.Identifier.GUID)));
+            return true;
+        }
+    }
+
     public sealed class ModelObjectSelector
     {
         public ModelObjectEnumerator GetAllObjectsWithType(ModelObject.ModelObjectEnum type)

@@ -1,6 +1,7 @@
 // Stand-in for the Tekla Open API's rebar objects (Tekla.Structures.Model) and the UI and Operations
 // namespaces: only the members TeklaShim calls. Rebar objects are kept in the in-memory model as
-// they are given. Not Trimble's code.
+// they are given, except a rebar set whose size is not a positive diameter, which is refused as
+// Tekla refuses a size its catalog lacks. Not Trimble's code.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,6 +27,9 @@ namespace Tekla.Structures.Model
         public int LayerOrderNumber { get; set; }
         public List<RebarLegFace> LegFaces { get; } = new List<RebarLegFace>();
         public List<RebarGuideline> Guidelines { get; } = new List<RebarGuideline>();
+
+        public new bool Insert() =>
+            double.TryParse(RebarProperties.Size, NumberStyles.Float, CultureInfo.InvariantCulture, out var size) && size > 0 && base.Insert();
     }
 
     public sealed class RebarLegFace

@@ -18,10 +18,15 @@ public class CoreTests
     {
         var dir = TempDir();
         File.Copy("/usr/bin/ccx", Path.Combine(dir, "ccx.exe"));
+        // A ccx.exe that prints its version and then does not exit.
+        var hung = Path.Combine(TempDir(), "ccx.exe");
+        File.WriteAllText(hung, "#!/bin/sh\necho 'ccx Version 2.21'\nexec sleep 60\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + hung).WaitForExit();
         var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+        Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Path.GetDirectoryName(hung) + Path.PathSeparator + path);
         try
         {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             var found = new SoftwareDetectionService(
                 [new CalculiXDetector(NullLogger<CalculiXDetector>.Instance)],
                 NullLogger<SoftwareDetectionService>.Instance).DetectAll();
@@ -29,6 +34,8 @@ public class CoreTests
             var ccx = Assert.Single(found, s => s.ExecutablePath == Path.Combine(dir, "ccx.exe"));
             Assert.Equal("CalculiX", ccx.Name);
             Assert.Matches(@"^\d+\.\d+$", ccx.Version);
+            Assert.Equal("2.21", Assert.Single(found, s => s.ExecutablePath == hung).Version);
+            Assert.InRange(clock.Elapsed.TotalSeconds, 0, 20);
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
@@ -100,11 +107,17 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task Dispatcher_fails_a_job_that_overruns_its_timeout()
+    public async Task Dispatcher_fails_a_job_that_overruns_its_timeout_or_gets_no_workspace()
     {
-        var (dispatcher, tracker) = await FakeDispatcherAsync();
-        var done = NextCompletion(dispatcher);
+        var workspaces = "";
+        var (dispatcher, tracker) = await FakeDispatcherAsync(o => workspaces = o.WorkspacesPath);
+        File.WriteAllText(Path.Combine(workspaces, "clash"), "");
+        var failed = NextCompletion(dispatcher);
 
+        await dispatcher.DispatchAsync(new JobRequest { JobId = "clash", Action = "Echo", Target = new JobTarget("Fake", "1") });
+        Assert.Equal(("clash", JobStatus.Failed), ((await failed.WaitAsync(TimeSpan.FromSeconds(3))).JobId, tracker.Get("clash")!.Status));
+
+        var done = NextCompletion(dispatcher);
         await dispatcher.DispatchAsync(new JobRequest { JobId = "slow", Action = "Wait", Target = new JobTarget("Fake", "1"), TimeoutSeconds = 1 });
 
         var result = await done;
@@ -114,20 +127,35 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task Dispatcher_ends_a_job_cancelled_while_it_waits_for_a_slot_and_the_running_job_still_completes()
+    public async Task Dispatcher_ends_cancelled_jobs_cancelled_whether_queued_or_running_and_keeps_finished_ones()
     {
-        var (dispatcher, _) = await FakeDispatcherAsync(o => o.MaxConcurrentJobs = 1);
-        var queuedDone = NextCompletion(dispatcher);
+        var (dispatcher, tracker) = await FakeDispatcherAsync(o => o.MaxConcurrentJobs = 1);
+        var ended = new System.Collections.Concurrent.ConcurrentDictionary<string, JobStatus>();
+        var last = new TaskCompletionSource<JobStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+        dispatcher.OnJobCompleted += r =>
+        {
+            ended[r.JobId] = r.Status;
+            if (r.JobId == "last") last.TrySetResult(r.Status);
+            return Task.CompletedTask;
+        };
         using var cancel = new CancellationTokenSource();
+        JobRequest Request(string id, string action) => new() { JobId = id, Action = action, Target = new JobTarget("Fake", "1") };
 
-        await dispatcher.DispatchAsync(new JobRequest { JobId = "running", Action = "Wait", Target = new JobTarget("Fake", "1") });
-        await dispatcher.DispatchAsync(new JobRequest { JobId = "queued", Action = "Echo", Target = new JobTarget("Fake", "1") }, cancel.Token);
-        dispatcher.Cancel("queued");
+        await dispatcher.DispatchAsync(Request("running", "Wait"));
+        await dispatcher.DispatchAsync(Request("queued-token", "Echo"), cancel.Token);
+        await dispatcher.DispatchAsync(Request("queued", "Echo"));
         cancel.Cancel();
+        dispatcher.Cancel("queued");
+        dispatcher.Cancel("running");
 
-        var queued = await queuedDone.WaitAsync(TimeSpan.FromSeconds(3));
-        Assert.Equal(("queued", JobStatus.Cancelled), (queued.JobId, queued.Status));
-        var running = await NextCompletion(dispatcher).WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(("running", JobStatus.Completed), (running.JobId, running.Status));
+        await dispatcher.DispatchAsync(Request("last", "Echo"));
+        Assert.Equal(JobStatus.Completed, await last.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(JobStatus.Cancelled, ended["queued-token"]);
+        Assert.Equal(JobStatus.Cancelled, ended["queued"]);
+        Assert.Equal(JobStatus.Cancelled, ended["running"]);
+        Assert.Null(tracker.Get("queued")!.StartedAt);
+
+        dispatcher.Cancel("last");
+        Assert.Equal(JobStatus.Completed, tracker.Get("last")!.Status);
     }
 }

@@ -82,7 +82,7 @@ public class TeklaTests
     [Fact]
     public void InsertFoundation_places_the_pad_and_plinth_at_the_picked_column_and_adds_the_rebar_sets()
     {
-        Environment.SetEnvironmentVariable("TEKLA_STUB_PICKED_POINTS", "1000,2000,0;1400,2400,0");
+        Environment.SetEnvironmentVariable("TEKLA_STUB_PICKED_POINTS", "1000,2000,0;1400,2400,0;0,0,0;400,400,0");
         var payload = new
         {
             lTalpaX = 2000, lTalpaY = 2000, lSocluX = 600, lSocluY = 600, hTalpa = 500, hSoclu = 300,
@@ -102,5 +102,14 @@ public class TeklaTests
         Assert.Equal(11, rebar.Count);
         Assert.Equal(10, rebar.Count(r => r.FatherPart == pad));
         Assert.Equal("Etr", Assert.Single(rebar, r => r.FatherPart == plinth).RebarProperties.Name);
+        // The bottom bars' hooks lie at the bottom of the pad.
+        var bottomHooks = ModelStore.Objects.OfType<RebarEndDetailModifier>().Where(h => ((RebarSet)h.Father).RebarProperties.Name is "ArmXJos" or "ArmYJos").ToList();
+        Assert.Equal(4, bottomHooks.Count);
+        Assert.All(bottomHooks, h => Assert.All(h.Curve.ContourPoints.Cast<Tekla.Structures.Geometry3d.Point>(), p => Assert.Equal(-800, p.Z)));
+
+        // A rebar set the software refuses (no bottom X diameter) fails the insert, and nothing hangs on it.
+        var refused = Assert.Throws<InvalidOperationException>(() => new TeklaShimCore().Execute("InsertFoundation", JsonSerializer.Serialize(payload with { dJosX = 0 })));
+        Assert.Contains("ArmXJos", refused.Message);
+        Assert.All(ModelStore.Objects.OfType<RebarEndDetailModifier>(), h => Assert.Contains(h.Father, ModelStore.Objects));
     }
 }

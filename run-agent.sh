@@ -10,5 +10,5 @@ if ! curl -s -o /dev/null http://127.0.0.1:5080/; then
   sleep 3
 fi
 export PATH="$PWD/stubs/explorer:$PATH" ELNOVIO_Agent__CalculiXPath="${ELNOVIO_Agent__CalculiXPath:-/usr/bin/ccx}"
-cd 005_ElnoVioAgentHost/bin/Debug/net48
+cd src/ElnoVio.Agent.Host/bin/Debug/net48
 if [ -n "${DISPLAY:-}" ]; then exec mono ElnoVio.Agent.Host.exe "$@"; else exec xvfb-run -a mono ElnoVio.Agent.Host.exe "$@"; fi

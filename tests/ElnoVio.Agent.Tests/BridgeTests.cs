@@ -93,7 +93,7 @@ public class BridgeTests
     public async Task Revit_bridge_runs_jobs_on_the_add_in_that_the_Revit_host_loads_and_surfaces_error_replies()
     {
         // The bridges the agent ships, as its build lays them out, and the add-in manifest it deploys.
-        var bridges = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../005_ElnoVioAgentHost/bin/Debug/net48/bridges"));
+        var bridges = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/ElnoVio.Agent.Host/bin/Debug/net48/bridges"));
         Assert.Equal(1, new AddinDeploymentService(Options(o => o.BridgesPath = bridges), NullLogger<AddinDeploymentService>.Instance).DeployRevitAddins());
         using var revit = Process.Start(new ProcessStartInfo("dotnet", "Revit.dll 2025")
         {

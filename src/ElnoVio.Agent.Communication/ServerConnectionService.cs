@@ -133,7 +133,7 @@ public sealed class ServerConnectionService(
                 Payload = JsonDocument.Parse(command.PayloadJson).RootElement.Clone(),
                 TimeoutSeconds = command.TimeoutSeconds,
                 Target = target,
-                WorkloadType = target.Host.Equals("CalculiX", StringComparison.OrdinalIgnoreCase) ? WorkloadType.Simulation : WorkloadType.Cad
+                WorkloadType = target.Host.Equals("CalculiX", StringComparison.OrdinalIgnoreCase) ? WorkloadType.Simulation : WorkloadType.BIM
             }, cancel.Token);
         }
         catch (Exception ex)

@@ -10,7 +10,7 @@ public sealed record JobRequest
     public required string JobId { get; init; }
     public required string Action { get; init; }
     public required JobTarget Target { get; init; }
-    public WorkloadType WorkloadType { get; init; } = WorkloadType.Cad;
+    public WorkloadType WorkloadType { get; init; } = WorkloadType.BIM;
     public JsonElement Payload { get; init; }
     /// <summary>Null uses the agent's default timeout.</summary>
     public int? TimeoutSeconds { get; init; }

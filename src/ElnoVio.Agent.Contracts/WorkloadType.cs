@@ -7,8 +7,7 @@ public enum WorkloadType
 {
     BIM,
     Simulation,
-    Automation,
-    Cad = BIM
+    Automation
 }
 
 /// <summary>
@@ -24,6 +23,5 @@ public enum JobStatus
     Running,
     Completed,
     Failed,
-    Cancelled,
-    Queued = Pending
+    Cancelled
 }

@@ -251,7 +251,7 @@ public sealed class BridgeManager : IAsyncDisposable
             var isActive = _activeBridges.TryGetValue(b.Key, out var bridge);
             return new Capability
             {
-                Type = WorkloadType.Cad,
+                Type = WorkloadType.BIM,
                 Host = b.HostName,
                 Version = b.Version,
                 Available = isActive && bridge!.IsRunning,

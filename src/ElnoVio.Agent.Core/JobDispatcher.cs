@@ -42,7 +42,7 @@ public sealed class JobDispatcher(
     public Task<TrackedJob> DispatchAsync(JobRequest request, CancellationToken ct = default)
     {
         // Validate workload type is supported
-        if (request.WorkloadType is not (WorkloadType.Cad or WorkloadType.Simulation))
+        if (request.WorkloadType is not (WorkloadType.BIM or WorkloadType.Simulation))
             throw new NotSupportedException($"Workload type '{request.WorkloadType}' is not yet supported");
 
         // Simulation jobs are only accepted for a "CalculiX" target; reject anything else

@@ -27,7 +27,7 @@ public sealed class JobTracker
         {
             JobId = request.JobId,
             Request = request,
-            Status = JobStatus.Queued,
+            Status = JobStatus.Pending,
             QueuedAt = request.QueuedAt
         };
 
@@ -45,7 +45,7 @@ public sealed class JobTracker
 
     public void MarkRunning(string jobId)
     {
-        if (_jobs.TryGetValue(jobId, out var job) && job.Status == JobStatus.Queued)
+        if (_jobs.TryGetValue(jobId, out var job) && job.Status == JobStatus.Pending)
         {
             job.Status = JobStatus.Running;
             job.StartedAt = DateTimeOffset.UtcNow;
@@ -55,7 +55,7 @@ public sealed class JobTracker
 
     public void MarkCompleted(string jobId, System.Text.Json.JsonElement? data = null)
     {
-        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Queued or JobStatus.Running)
+        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Pending or JobStatus.Running)
         {
             job.Status = JobStatus.Completed;
             job.FinishedAt = DateTimeOffset.UtcNow;
@@ -66,7 +66,7 @@ public sealed class JobTracker
 
     public void MarkFailed(string jobId, string error, string? errorCode = null)
     {
-        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Queued or JobStatus.Running)
+        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Pending or JobStatus.Running)
         {
             job.Status = JobStatus.Failed;
             job.FinishedAt = DateTimeOffset.UtcNow;
@@ -78,7 +78,7 @@ public sealed class JobTracker
 
     public void MarkCancelled(string jobId)
     {
-        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Queued or JobStatus.Running)
+        if (_jobs.TryGetValue(jobId, out var job) && job.Status is JobStatus.Pending or JobStatus.Running)
         {
             job.Status = JobStatus.Cancelled;
             job.FinishedAt = DateTimeOffset.UtcNow;
@@ -100,9 +100,9 @@ public sealed class JobTracker
     public IReadOnlyList<TrackedJob> GetAll() => _jobs.Values.ToList();
 
     public IReadOnlyList<TrackedJob> GetActive() =>
-        _jobs.Values.Where(j => j.Status is JobStatus.Queued or JobStatus.Running).ToList();
+        _jobs.Values.Where(j => j.Status is JobStatus.Pending or JobStatus.Running).ToList();
 
-    public int ActiveCount => _jobs.Values.Count(j => j.Status is JobStatus.Queued or JobStatus.Running);
+    public int ActiveCount => _jobs.Values.Count(j => j.Status is JobStatus.Pending or JobStatus.Running);
 
     /// <summary>
     /// Remove completed/failed jobs older than given duration.

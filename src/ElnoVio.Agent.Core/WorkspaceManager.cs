@@ -107,8 +107,5 @@ public enum AgentUpdateState
     WaitingForIdle,
     Applying,
     Disabled,
-    Failed,
-    Installing = Applying,
-    Ready = WaitingForIdle,
-    Error = Failed
+    Failed
 }

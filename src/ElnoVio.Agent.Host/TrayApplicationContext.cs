@@ -299,11 +299,11 @@ public sealed class TrayApplicationContext : ApplicationContext
             versionItem.Text = $"Versiune: {_updates.CurrentVersion}{UpdateSuffix()}";
         if (menu.Items.Find("checkupdates", false).FirstOrDefault() is ToolStripItem checkItem)
             checkItem.Enabled = _updates.CanUpdate &&
-                                _updates.State is not (AgentUpdateState.Checking or AgentUpdateState.Downloading or AgentUpdateState.Installing);
+                                _updates.State is not (AgentUpdateState.Checking or AgentUpdateState.Downloading or AgentUpdateState.Applying);
 
         if (menu.Items.Find("applyupdate", false).FirstOrDefault() is ToolStripItem applyItem)
         {
-            applyItem.Visible = _updates.State == AgentUpdateState.Ready;
+            applyItem.Visible = _updates.State == AgentUpdateState.WaitingForIdle;
             // The text is set even while the item is hidden, so PendingVersion may be empty or
             // stale until the state reaches Ready.
             applyItem.Text = $"Repornește și actualizează acum ({_updates.PendingVersion})";
@@ -380,10 +380,10 @@ public sealed class TrayApplicationContext : ApplicationContext
     {
         AgentUpdateState.Checking => " — se verifică...",
         AgentUpdateState.Downloading => $" — se descarcă {_updates.PendingVersion}...",
-        AgentUpdateState.Ready => $" — {_updates.PendingVersion} gata (se aplică după joburi)",
-        AgentUpdateState.Installing => " — se instalează...",
+        AgentUpdateState.WaitingForIdle => $" — {_updates.PendingVersion} gata (se aplică după joburi)",
+        AgentUpdateState.Applying => " — se instalează...",
         AgentUpdateState.Disabled => " (fără auto-update)",
-        AgentUpdateState.Error => " — verificare eșuată",
+        AgentUpdateState.Failed => " — verificare eșuată",
         _ => ""
     };
 

@@ -101,7 +101,7 @@ public class CoreTests
         await Assert.ThrowsAsync<NotSupportedException>(() => dispatcher.DispatchAsync(Request(WorkloadType.Automation, "fake")));
         var sim = await Assert.ThrowsAsync<NotSupportedException>(() => dispatcher.DispatchAsync(Request(WorkloadType.Simulation, "fake")));
         Assert.Contains("Only 'CalculiX'", sim.Message);
-        var unknown = await Assert.ThrowsAsync<InvalidOperationException>(() => dispatcher.DispatchAsync(Request(WorkloadType.Cad, "other")));
+        var unknown = await Assert.ThrowsAsync<InvalidOperationException>(() => dispatcher.DispatchAsync(Request(WorkloadType.BIM, "other")));
         Assert.Contains("fake-1", unknown.Message);
         Assert.Empty(tracker.GetAll());
     }

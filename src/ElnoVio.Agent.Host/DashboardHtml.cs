@@ -2,7 +2,7 @@ namespace ElnoVio.Agent.Host;
 
 /// <summary>
 /// Interfata agentului: o pagina web (HTML/CSS/JS) incarcata de
-/// AgentDashboardForm intr-un WebView2. Comunica cu codul nativ prin
+/// DashboardForm intr-un WebView2. Comunica cu codul nativ prin
 /// window.chrome.webview — JS trimite obiecte JSON (cmd: refresh/getState/
 /// openLogs/connect/signout/startBridge/stopBridge), iar C# raspunde cu type:"state"
 /// si campurile: server, account, machine, bridges[], jobs,

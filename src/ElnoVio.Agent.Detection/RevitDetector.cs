@@ -72,10 +72,10 @@ public sealed class RevitDetector : ISoftwareDetector
                 {
                     // Reading MainModule can throw for some processes. The inner catch skips only
                     // that process.
-                    var mainModule = proc.MainModule?.FileName;
-                    if (mainModule != null)
+                    var exePath = proc.MainModule?.FileName;
+                    if (exePath != null)
                     {
-                        var dir = Path.GetDirectoryName(mainModule);
+                        var dir = Path.GetDirectoryName(exePath);
                         var year = ExtractYear(dir!);
                         if (!results.ContainsKey(year))
                         {
@@ -84,7 +84,7 @@ public sealed class RevitDetector : ISoftwareDetector
                                 Name = SoftwareName,
                                 Version = year,
                                 InstallPath = dir!,
-                                ExecutablePath = mainModule,
+                                ExecutablePath = exePath,
                                 IsRunning = true
                             };
                         }

@@ -718,12 +718,12 @@ namespace TeklaShim
             double cy = (c1.Y + c2.Y) / 2.0;
             double cz = (c1.Z + c2.Z) / 2.0; // top of footing
 
-            double talpaTop = cz;
-            // The pad is stacked below the picked level: the block from talpaBot to talpaTop takes
-            // its height from hSoclu, and the block below it takes hTalpa. Example: cz=0,
-            // hSoclu=300, hTalpa=500 gives talpaBot=-300 and socluBot=-800.
-            double talpaBot = talpaTop - hSoclu;
-            double socluBot = talpaBot - hTalpa;
+            double socluTop = cz;
+            // The soclu stands hSoclu tall below the picked level, and the talpa hTalpa tall below
+            // the soclu. Example: cz=0, hSoclu=300, hTalpa=500 gives socluBot=-300 and
+            // talpaBot=-800.
+            double socluBot = socluTop - hSoclu;
+            double talpaBot = socluBot - hTalpa;
 
             // === Step 2: Create Soclu beam (vertical) ===
             string profileSoclu = lSocluX.ToString(CultureInfo.InvariantCulture) + "x" + lSocluY.ToString(CultureInfo.InvariantCulture);
@@ -731,8 +731,8 @@ namespace TeklaShim
             step = "soclu.Insert";
             var soclu = new Beam
             {
-                StartPoint = new Point(cx, cy, talpaBot),
-                EndPoint = new Point(cx, cy, talpaTop),
+                StartPoint = new Point(cx, cy, socluBot),
+                EndPoint = new Point(cx, cy, socluTop),
                 Name = "Soclu",
                 Class = "13",
                 Profile = { ProfileString = profileSoclu },
@@ -747,8 +747,8 @@ namespace TeklaShim
             step = "talpa.Insert";
             var talpa = new Beam
             {
-                StartPoint = new Point(cx, cy, socluBot),
-                EndPoint = new Point(cx, cy, talpaBot),
+                StartPoint = new Point(cx, cy, talpaBot),
+                EndPoint = new Point(cx, cy, socluBot),
                 Name = "Talpa",
                 Class = "13",
                 Profile = { ProfileString = $"{lTalpaX.ToString(CultureInfo.InvariantCulture)}x{lTalpaY.ToString(CultureInfo.InvariantCulture)}" },
@@ -771,15 +771,15 @@ namespace TeklaShim
             double talpaXMax = cx + lTalpaX / 2.0;
             double talpaYMin = cy - lTalpaY / 2.0;
             double talpaYMax = cy + lTalpaY / 2.0;
-            double talpaZMisBara = socluBot;
-            double talpaZSusBara = talpaBot;
+            double talpaZMisBara = talpaBot;
+            double talpaZSusBara = socluBot;
 
             double socluXMin = cx - lSocluX / 2.0;
             double socluXMax = cx + lSocluX / 2.0;
             double socluYMin = cy - lSocluY / 2.0;
             double socluYMax = cy + lSocluY / 2.0;
-            double socluZMisBara = talpaBot;
-            double socluZSusBara = talpaTop;
+            double socluZMisBara = socluBot;
+            double socluZSusBara = socluTop;
 
             // X-direction bars in TALPA (along X, distributed in Y)
             step = "ArmXSus";
@@ -905,13 +905,13 @@ namespace TeklaShim
             if (!etriji.Insert())
                 throw new InvalidOperationException($"Nu s-a putut insera armatura {step}.");
             // 135-degree hooks at the stirrup start
-            Tekla.Structures.Model.RebarEndDetailModifier curveFence = new Tekla.Structures.Model.RebarEndDetailModifier();
-            curveFence.Father = etriji;
-            curveFence.EndType = Tekla.Structures.Model.RebarEndDetailModifier.EndTypeEnum.START;
-            curveFence.RebarHook.Shape = Tekla.Structures.Model.RebarHookData.RebarHookShapeEnum.HOOK_135_DEGREES;
-            curveFence.Curve.AddContourPoint(new Tekla.Structures.Model.ContourPoint(new Point(socluXMin, socluYMax, socluZMisBara), null));
-            curveFence.Curve.AddContourPoint(new Tekla.Structures.Model.ContourPoint(new Point(socluXMin, socluYMax, socluZSusBara), null));
-            curveFence.Insert();
+            Tekla.Structures.Model.RebarEndDetailModifier stirrupHook = new Tekla.Structures.Model.RebarEndDetailModifier();
+            stirrupHook.Father = etriji;
+            stirrupHook.EndType = Tekla.Structures.Model.RebarEndDetailModifier.EndTypeEnum.START;
+            stirrupHook.RebarHook.Shape = Tekla.Structures.Model.RebarHookData.RebarHookShapeEnum.HOOK_135_DEGREES;
+            stirrupHook.Curve.AddContourPoint(new Tekla.Structures.Model.ContourPoint(new Point(socluXMin, socluYMax, socluZMisBara), null));
+            stirrupHook.Curve.AddContourPoint(new Tekla.Structures.Model.ContourPoint(new Point(socluXMin, socluYMax, socluZSusBara), null));
+            stirrupHook.Insert();
 
             // === Save and completed ===
             step = "CommitChanges2";

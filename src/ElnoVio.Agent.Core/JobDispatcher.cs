@@ -110,7 +110,7 @@ public sealed class JobDispatcher(
         return doc.RootElement.Clone();
     }
 
-    private async Task ExecuteJobAsync(TrackedJob tracked, Bridges.IBridge bridge, CancellationToken ct)
+    private async Task ExecuteJobAsync(TrackedJob tracked, IBridge bridge, CancellationToken ct)
     {
         var request = tracked.Request;
 

@@ -14,13 +14,13 @@ public sealed class AgentStartupService : IHostedService
     private readonly BridgeManager _bridges;
     private readonly WorkspaceManager _workspaces;
     private readonly AddinDeploymentService _addinDeployment;
-    private readonly Microsoft.Extensions.Logging.ILogger<AgentStartupService> _logger;
+    private readonly ILogger<AgentStartupService> _logger;
 
     public AgentStartupService(
         BridgeManager bridges,
         WorkspaceManager workspaces,
         AddinDeploymentService addinDeployment,
-        Microsoft.Extensions.Logging.ILogger<AgentStartupService> logger)
+        ILogger<AgentStartupService> logger)
     {
         _bridges = bridges;
         _workspaces = workspaces;

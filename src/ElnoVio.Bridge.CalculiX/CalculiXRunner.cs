@@ -393,7 +393,7 @@ public sealed class CalculiXRunner
             }
 
             // " -2" continuation line (node IDs for current element)
-            if (prefix2 == "-2" & inElementBlock && line.Length > 3)
+            if (prefix2 == "-2" && inElementBlock && line.Length > 3)
             {
                 // Fixed-width node ID fields, 10 chars each, from column 3.
                 const int w = 10;

@@ -305,7 +305,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             applyItem.Visible = _updates.State == AgentUpdateState.WaitingForIdle;
             // The text is set even while the item is hidden, so PendingVersion may be empty or
-            // stale until the state reaches Ready.
+            // stale until the state reaches WaitingForIdle.
             applyItem.Text = $"Repornește și actualizează acum ({_updates.PendingVersion})";
         }
 
